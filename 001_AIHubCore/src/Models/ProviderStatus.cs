@@ -1,0 +1,7 @@
+namespace AIHub.Core.Models;
+
+/// <summary>04_API: Exe → 画面</summary>
+public sealed record ProviderStatus(
+    ProviderState State,
+    string? Detail = null,
+    ProviderErrorCode? Error = null);
