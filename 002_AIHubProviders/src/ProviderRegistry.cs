@@ -124,7 +124,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
             lock (_gate)
             {
                 _definitions = catalog.Providers
-                    .Where(p => p.Kind is ProviderKind.Cli or ProviderKind.Api or ProviderKind.Browser).ToList();
+                    .Where(p => p.Kind is ProviderKind.Cli or ProviderKind.Api or ProviderKind.Plan).ToList();
 
                 foreach (var def in _definitions)
                 {
@@ -192,7 +192,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
         {
             // Before the first refresh, fall back to the catalog's providers.
             ids = _deps.Catalog().Providers
-                .Where(p => p.Kind is ProviderKind.Cli or ProviderKind.Api or ProviderKind.Browser)
+                .Where(p => p.Kind is ProviderKind.Cli or ProviderKind.Api or ProviderKind.Plan)
                 .Select(p => p.Id).ToList();
         }
 
@@ -222,31 +222,32 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
             return new ProviderView(
                 id, local.Name, Initials(local.Model.Model), LocalColor, "local",
                 stored.Enabled, StateOf(local.Status), local.Status.Detail,
-                CurrentModel: local.Model.Model, Models: new[] { local.Model.Model });
+                Model: local.Model.Model, Models: new[] { local.Model.Model }, Key: null, Cli: null,
+                WorkingDir: stored.WorkingDirectory, Permission: Camel(stored.Permission.ToString()));
         }
 
         // An id that is neither a local server nor a usable catalog definition is rejected with
         // badArgs.
         var def = Definition(id) ?? throw new HubException("badArgs", $"{id} は使えません。");
-        var status = instance?.Status ?? new ProviderStatus(ProviderState.RequiresInstall);
+        var status = instance?.Status ?? new ProviderStatus(ProviderState.NeedsSetup);
         var enabled = EnabledOf(settings, id);
 
-        if (def.Kind == ProviderKind.Browser)
+        if (def.Kind == ProviderKind.Plan)
         {
             // Ready is false when sign-in is missing, true when Ready or Busy, and null (unknown)
             // otherwise.
-            var ready = status.Error == ProviderErrorCode.Unauthenticated
+            var ready = status.Error == ProviderErrorCode.CliNotLoggedIn
                 ? false
                 : status.State is ProviderState.Ready or ProviderState.Busy ? true : (bool?)null;
 
             // No setup block while the plan still needs installing.
-            var setup = status.State == ProviderState.RequiresInstall ? null
-                : new SetupView(Installed: true, Ready: ready, Version: null, ManagedInstall: false);
+            var setup = status.State == ProviderState.NeedsSetup ? null
+                : new SetupView(Installed: true, LoggedIn: ready, Version: null, CanInstall: false);
 
             return new ProviderView(
                 id, def.Name, def.Initials, def.Color, "plan", enabled,
                 StateOf(status), status.Detail, stored.Model ?? def.DefaultModel, models ?? def.PreferredModels,
-                Setup: setup, Note: def.Note);
+                null, null, stored.WorkingDirectory, Camel(stored.Permission.ToString()), Setup: setup, Note: def.Note);
         }
 
         if (def.Kind == ProviderKind.Api)
@@ -258,27 +259,27 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
             return new ProviderView(
                 id, def.Name, def.Initials, def.Color, "api", enabled,
                 StateOf(status), status.Detail, stored.Model ?? def.DefaultModel, models ?? def.PreferredModels,
-                new KeyView(key.IsSet, key.Last4), Note: def.Note);
+                new KeyView(key.IsSet, key.Last4), null, stored.WorkingDirectory, Camel(stored.Permission.ToString()), Note: def.Note);
         }
 
         var install = (instance as ClaudeCodeProvider)?.Install;
         // Installed is false only for the Missing error; unlike the plan, only Ready, not Busy,
         // counts as ready. ManagedInstall marks the two ids InstallAsync can install.
-        var working = status.State == ProviderState.RequiresInstall ? null
+        var working = status.State == ProviderState.NeedsSetup ? null
             : new SetupView(
-                Installed: status.Error != ProviderErrorCode.Missing,
-                Ready: status.Error == ProviderErrorCode.Unauthenticated ? false
+                Installed: status.Error != ProviderErrorCode.CliNotFound,
+                LoggedIn: status.Error == ProviderErrorCode.CliNotLoggedIn ? false
                     : status.State == ProviderState.Ready ? true : (bool?)null,
                 Version: install?.Version,
-                ManagedInstall: id is "claude-code" or "codex");
+                CanInstall: id is "claude-code" or "codex");
 
         // The CLI view shows the stored model with no default; the permission enum name is
         // camel-cased, as with states.
         return new ProviderView(
             id, def.Name, def.Initials, def.Color, "cli", enabled,
             StateOf(status), status.Detail, stored.Model, models ?? def.PreferredModels,
-            Path: install != null ? new CliView(install.Path, install.Version) : null,
-            WorkingDirectory: stored.WorkingDirectory,
+            Key: null, Cli: install != null ? new CliView(install.Path, install.Version) : null,
+            WorkingDir: stored.WorkingDirectory,
             Permission: Camel(stored.Permission.ToString()),
             Setup: working, Note: def.Note);
     }
@@ -309,7 +310,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
         var def = Definition(providerId) ?? throw new HubException("badArgs", $"{providerId} は使えません。");
 
         // These kinds return the definition's list as is, with no request and nothing cached.
-        if (def.Kind is ProviderKind.Cli or ProviderKind.Browser) return def.PreferredModels;
+        if (def.Kind is ProviderKind.Cli or ProviderKind.Plan) return def.PreferredModels;
 
         // Listing an API account needs a saved key; ValidateKeyAsync is the path for one not yet
         // saved.
@@ -344,7 +345,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
     public async Task LoginAsync(string providerId, CancellationToken ct)
     {
         var def = Definition(providerId);
-        if (def == null || def.Kind is not (ProviderKind.Cli or ProviderKind.Browser))
+        if (def == null || def.Kind is not (ProviderKind.Cli or ProviderKind.Plan))
             throw new HubException("badArgs", "ログインはコマンド版とプランの行だけです。");
 
         IAiProvider? provider;
@@ -380,7 +381,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
             // Codex signs in through a console running its located executable; Missing is thrown
             // when none is found.
             var install = await CliLocatorOf(def).LocateAsync(ct);
-            if (install == null) throw new ProviderException(providerId, ProviderErrorCode.Missing);
+            if (install == null) throw new ProviderException(providerId, ProviderErrorCode.CliNotFound);
 
             _deps.OpenLoginConsole(install.Path);
         }
@@ -473,7 +474,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
     {
         // Browser entries become the plan provider; any command-line id not matched below becomes
         // a ClaudeCodeProvider that uses _deps.Locator rather than CliLocatorOf.
-        return def.Kind == ProviderKind.Browser
+        return def.Kind == ProviderKind.Plan
             ? new ChatGptPlanProvider(def, _deps.Secrets, _deps.Http, _deps.OpenUrl)
             : def.Id switch
             {
@@ -541,7 +542,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
             if (_definitions.FirstOrDefault(d => d.Id == id) is { } fetched) return fetched;
         }
 
-        return _deps.Catalog().Providers.FirstOrDefault(d => d.Id == id && d.Kind is ProviderKind.Cli or ProviderKind.Api or ProviderKind.Browser);
+        return _deps.Catalog().Providers.FirstOrDefault(d => d.Id == id && d.Kind is ProviderKind.Cli or ProviderKind.Api or ProviderKind.Plan);
     }
 
     /// <summary>A provider changed state on its own. Publish, best effort.</summary>

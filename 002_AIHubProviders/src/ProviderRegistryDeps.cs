@@ -16,7 +16,7 @@ public sealed record ProviderRegistryDeps(
     HttpClient Http,
     IHubEvents Events,
     ChatApiClientFactory ApiClients,
-    Func<ProviderDefinition, ClaudeCodeLocator> Locator,
+    Func<ProviderDefinition, CliLocator> Locator,
     IProcessRunner Runner,
     Action<string> OpenUrl,
     Action<string> OpenLoginConsole,

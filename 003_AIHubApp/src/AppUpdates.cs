@@ -52,7 +52,7 @@ internal sealed class AppUpdates : IUpdatesFacade
             ? _mgr.CurrentVersion?.ToString()
             : typeof(AppUpdates).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion.Split('+')[0];
-        Current = new UpdatesView(version ?? "0.0.0", classifierVersion: null, source: "disabled");
+        Current = new UpdatesView(version ?? "0.0.0", DataVersion: null, DataStatus: "disabled", AppUpdate: null);
     }
 
     public UpdatesView Current { get; private set; }
@@ -97,7 +97,7 @@ internal sealed class AppUpdates : IUpdatesFacade
             return Current;
         }
         var version = info.TargetFullRelease.Version.ToString();
-        Set(new AppUpdateView(version));
+        Set(new AppUpdateView(version, 0, false));
         // Not awaited, so the caller gets the new version with no progress yet; later states
         // arrive as events.
         _ = DownloadAsync(info, version);
@@ -128,11 +128,11 @@ internal sealed class AppUpdates : IUpdatesFacade
                 if (p != last && p < 100)
                 {
                     last = p;
-                    Set(new AppUpdateView(version, Progress: p));
+                    Set(new AppUpdateView(version, Progress: p, Ready: false));
                 }
             });
             _ready = info;
-            Set(new AppUpdateView(version, Progress: 100, Downloaded: true));
+            Set(new AppUpdateView(version, Progress: 100, Ready: true));
             _log($"update {version} downloaded");
         }
         catch (Exception e)

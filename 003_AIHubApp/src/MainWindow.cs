@@ -48,7 +48,7 @@ internal sealed class MainWindow : Window
     /// panels on it, and ClipToBounds keeps them inside the window.
     /// </summary>
     private readonly Canvas _panels = new() { ClipToBounds = true };
-    private readonly UiResources _ui = new(typeof(MainWindow).Assembly);
+    private readonly UiResources _ui = new(typeof(UiResources).Assembly);
     private readonly HotkeyService _hotkey = new();
     private ProviderRegistry _registry;
     private ChatStore _chats;
@@ -147,7 +147,7 @@ internal sealed class MainWindow : Window
         // Folders must exist before the stores below open their files.
         _paths.EnsureCreated();
         var settings = new SettingsStore(_paths);
-        var secrets = new SecretStore(_paths);
+        var secrets = new SecretStore(_paths, new DpapiSecretCipher());
         // The delegate reads RecordHistory each time it is called, so a settings change takes
         // effect without rebuilding the store.
         _chats = new ChatStore(_paths.DatabaseFile, () => settings.Load().RecordHistory, TimeProvider.System);

@@ -4,12 +4,8 @@
  * custom wallpaper file becomes an escaped URL.
  */
 using System.IO;
-using AIHub.Core.Activity;
 using AIHub.Core.Chats;
 using AIHub.Core.Models;
-using AIHub.Core.Previews;
-using AIHub.Core.Runner;
-using AIHub.Core.Signals;
 using AIHub.Core.Settings;
 
 namespace AIHub.Core.Bridge;

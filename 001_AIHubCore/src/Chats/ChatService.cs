@@ -90,7 +90,7 @@ public sealed class ChatService
             // this chat and provider.
             var request = new AskRequest(chatId, history, text, new AskOptions(
                 target.Model, target.WorkingDirectory, target.Permission,
-                SessionId: state?.SessionId));
+                ResumeSessionId: state?.SessionId));
 
             this._events.Publish("reply.started", new ReplyStarted(chatId, turnId, replyId, provider.Id, target.Model));
 

@@ -14,7 +14,7 @@ namespace AIHub.Core.Models;
 /// 画面に染み出して、境界線（02_端から端）を自分で壊すことになる。
 /// </summary>
 public sealed class ProviderException(
-    string providerId, ProviderErrorCode code, string detail, int? httpStatus = null)
+    string providerId, ProviderErrorCode code, string detail = "", int? httpStatus = null)
     : Exception($"{providerId}: {code} ({detail})")
 {
     public string ProviderId { get; } = providerId;

@@ -65,12 +65,12 @@ public static class NoticeCatalog
             _ =>
                 ($"{providerName} でエラーが起きました。", Resend),
         };
-        // The id is the enum member's name in camelCase, so InvalidKey becomes invalidKey and
+        // The code is the enum member's name in camelCase, so InvalidKey becomes invalidKey and
         // CliNotLoggedIn becomes cliNotLoggedIn; renaming a member changes the id. Actions always
         // holds exactly one element.
         return new Notice(
-            Id: System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(code.ToString()),
-            Body: body,
+            Code: System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(code.ToString()),
+            Text: body,
             Actions: [action],
             ProviderId: providerId);
     }

@@ -17,7 +17,7 @@ public sealed record HubSettings
     /// </summary>
     public int Schema { get; init; } = 1;
 
-    public WallpaperSettings Wallpaper { get; init; } = new(Theme: "clouds", TintHex: null);
+    public WallpaperSettings Wallpaper { get; init; } = new(Id: "clouds", CustomFile: null);
     public bool CloseToTray { get; init; } = true;
     public bool CtrlEnterToSend { get; init; } = true;
     public bool RecordHistory { get; init; } = true;
@@ -27,7 +27,7 @@ public sealed record HubSettings
     /// <summary>ウィンドウを伏せるとき、DWM の合成を止めて GPU を解放する。</summary>
     public bool Lightweight { get; init; } = true;
 
-    public HotkeySetting Hotkey { get; init; } = new(Enabled: true, Control: true, Alt: false, Shift: false, Key: "Space");
+    public HotkeySetting Hotkey { get; init; } = new(Enabled: true, Ctrl: true, Alt: false, Shift: false, Key: "Space");
 
     /// <summary>はじめの画面を見終えた印。次からはホームを開く。</summary>
     public bool FirstRunCompleted { get; init; }

@@ -10,9 +10,3 @@ public interface ISecretCipher
     byte[] Protect(byte[] plain);
     byte[] Unprotect(byte[] encrypted);
 }
-
-/// <summary>プロバイダーのキーを読む。</summary>
-public interface ISecretReader
-{
-    string? GetKey(string providerId);
-}

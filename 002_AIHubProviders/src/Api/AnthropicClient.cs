@@ -92,9 +92,9 @@ public sealed class AnthropicClient(HttpClient http, string baseUrl, string apiK
             : null;
         return type switch
         {
-            "overloaded_error" or "rate_limit_error" => ProviderErrorCode.RateLimit,
-            "authentication_error" or "permission_error" => ProviderErrorCode.AuthenticationFailed,
-            "not_found_error" => ProviderErrorCode.ModelUnavailable,
+            "overloaded_error" or "rate_limit_error" => ProviderErrorCode.RateLimited,
+            "authentication_error" or "permission_error" => ProviderErrorCode.InvalidKey,
+            "not_found_error" => ProviderErrorCode.ModelNotFound,
             "api_error" => ProviderErrorCode.ServerError,
             _ => HttpErrorMapper.Map(400, root.GetRawText()),
         };

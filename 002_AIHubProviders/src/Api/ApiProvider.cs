@@ -39,7 +39,7 @@ public sealed class ApiProvider : IAiProvider
 
         // The provider starts as Unavailable until EnsureReadyAsync checks whether a key is
         // stored.
-        _status = new ProviderStatus(ProviderState.Unavailable, null);
+        _status = new ProviderStatus(ProviderState.Error, null);
     }
 
     public string Id => _def.Id;
@@ -54,7 +54,7 @@ public sealed class ApiProvider : IAiProvider
         // Readiness depends only on a key being present; the key is not tried against the service
         // here.
         SetStatus(_secrets.GetKey(_def.Id) is null
-            ? new ProviderStatus(ProviderState.NeedsApiKey, "API キーが未設定です")
+            ? new ProviderStatus(ProviderState.NeedsSetup, "API キーが未設定です")
             : new ProviderStatus(ProviderState.Ready, null));
         return Task.FromResult(_status);
     }
@@ -86,7 +86,7 @@ public sealed class ApiProvider : IAiProvider
         ex.HttpStatus ?? ex.Code switch
         {
             ProviderErrorCode.RateLimited => 429,
-            ProviderErrorCode.ProviderNotFound => 500,
+            ProviderErrorCode.ServerError => 500,
             _ => 400,
         };
 
@@ -102,7 +102,7 @@ public sealed class ApiProvider : IAiProvider
         AskRequest request, [EnumeratorCancellation] CancellationToken ct)
     {
         var def = _def;
-        var key = _secrets.GetKey(def.Id) ?? throw new ProviderException(def.Id, ProviderErrorCode.AuthFailed, "no key");
+        var key = _secrets.GetKey(def.Id) ?? throw new ProviderException(def.Id, ProviderErrorCode.InvalidKey, "no key");
         var client = _factory(def, key);
         // A model in the request options wins over the provider default. With neither, the call
         // fails before any status change.
@@ -111,7 +111,7 @@ public sealed class ApiProvider : IAiProvider
 
         // The outer finally restores Ready on success, on a thrown failure, and when the consumer
         // stops enumerating early.
-        SetStatus(new ProviderStatus(ProviderState.Writing, null));
+        SetStatus(new ProviderStatus(ProviderState.Busy, null));
         try
         {
             for (var attempt = 1; ; attempt++)
@@ -150,7 +150,7 @@ public sealed class ApiProvider : IAiProvider
                         text.Append(delta.Text);
                         // Each update carries the whole text so far, not just the new piece:
                         // deltas "Hel" then "lo" yield "Hel" then "Hello".
-                        yield return new ReplyUpdate(text.ToString(), false, Array.Empty<WorkStep>());
+                        yield return new ReplyUpdate(text.ToString(), false, Array.Empty<WorkStep>(), null, null);
                     }
                 }
                 finally
@@ -163,13 +163,13 @@ public sealed class ApiProvider : IAiProvider
                 {
                     // The final update repeats the full text, flagged as complete, and carries the
                     // captured usage.
-                    yield return new ReplyUpdate(text.ToString(), true, Array.Empty<WorkStep>(), usage);
+                    yield return new ReplyUpdate(text.ToString(), true, Array.Empty<WorkStep>(), usage, null);
                     yield break;
                 }
                 // A retry happens only on attempt 1 with no text shown. For example, a 429 there
                 // asks RetryPolicy for a delay, while a failure after partial text, or on attempt
                 // 2, is rethrown.
-                var delay = (attempt == 1 && text.Length == 0) ? RetryPolicy.DelayFor(StatusOf(failure)) : null;
+                var delay = (attempt == 1 && text.Length == 0) ? RetryPolicy.DelayFor(StatusOf(failure), null) : null;
                 if (delay is null) throw failure;
 
                 // The wait follows the injected TimeProvider and is cancelled by ct.

@@ -48,7 +48,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
     /// <summary>
     /// Stays Unknown until EnsureReadyAsync, sign-in, sign-out or an ask sets it.
     /// </summary>
-    private ProviderStatus _status = new(ProviderState.Unknown, null);
+    private ProviderStatus _status = new(ProviderState.Checking, null);
 
     /// <param name="openBrowser">サインインの画面を開く方法。テストでは画面を開かない方法を渡す。</param>
     public ChatGptPlanProvider(ProviderDefinition def, SecretStore secrets, HttpClient http, Action<string> openBrowser,
@@ -77,7 +77,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
         // expired access token still reports Ready because the refresh happens at ask time. Load
         // may itself create and save a new session here.
         SetStatus(session.RefreshToken is null
-            ? new ProviderStatus(ProviderState.SignInRequired, "ChatGPT でサインインしてください", ProviderErrorCode.NotSignedIn)
+            ? new ProviderStatus(ProviderState.NeedsSetup, "ChatGPT でサインインしてください", ProviderErrorCode.CliNotLoggedIn)
             : new ProviderStatus(ProviderState.Ready, null));
         return Task.FromResult(_status);
     }
@@ -152,7 +152,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
         var session = Load();
         // Only HostId and ClientId are kept; every token becomes null and ExpiresAt its default.
         Save(new PlanSession(session.HostId, session.ClientId));
-        SetStatus(new ProviderStatus(ProviderState.SignInRequired, "ChatGPT でサインインしてください", ProviderErrorCode.NotSignedIn));
+        SetStatus(new ProviderStatus(ProviderState.NeedsSetup, "ChatGPT でサインインしてください", ProviderErrorCode.CliNotLoggedIn));
     }
 
     /// <summary>
@@ -173,7 +173,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
         {
             var s = Load();
             if (s.RefreshToken is null || s.ClientId is null)
-                throw new ProviderException(Id, ProviderErrorCode.NotSignedIn);
+                throw new ProviderException(Id, ProviderErrorCode.CliNotLoggedIn);
 
             // With a two-minute margin, expiry at 10:05 checked at 10:02 leaves three minutes, so
             // the token is reused; checked at 10:03:30 it is refreshed. A missing access token
@@ -198,7 +198,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
             {
                 // Clears the tokens and sets SignInRequired before the caller sees NotSignedIn.
                 SignOut();
-                throw new ProviderException(Id, ProviderErrorCode.NotSignedIn);
+                throw new ProviderException(Id, ProviderErrorCode.CliNotLoggedIn);
             }
         }
         finally { _refresh.Release(); }
@@ -216,7 +216,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
         try
         {
             var model = request.Options.Model ?? _def.DefaultModel
-                ?? throw new ProviderException(Id, ProviderErrorCode.NoModel);
+                ?? throw new ProviderException(Id, ProviderErrorCode.ModelNotFound);
             var text = new StringBuilder();
             UsageInfo? usage = null;
             var stream = new ResponsesClient(_http, _endpoints).StreamAsync(token, model, request.History, request.Prompt, ct);
@@ -233,7 +233,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
                 catch (ProviderException ex) when (ex.Code == ProviderErrorCode.InvalidKey)
                 {
                     // 鍵が通らないのは、プランではサインインし直しが要るということ
-                    throw new ProviderException(Id, ProviderErrorCode.NotSignedIn, ex.Detail, ex.HttpStatus);
+                    throw new ProviderException(Id, ProviderErrorCode.CliNotLoggedIn, ex.Detail, ex.HttpStatus);
                 }
                 if (!more)
                     break;

@@ -45,7 +45,7 @@ public sealed class ResponsesClient
             return ProviderErrorCode.ContextTooLong;
         if (raw.Contains("model_not_found", StringComparison.Ordinal))
             return ProviderErrorCode.ModelNotFound;
-        return ProviderErrorCode.RequestFailed;
+        return ProviderErrorCode.Unknown;
     }
 
     public async IAsyncEnumerable<ApiDelta> StreamAsync(

@@ -14,7 +14,7 @@ namespace AIHub.Providers.ClaudeCode;
 
 public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
 {
-    private ClaudeCodeLocator _locator;
+    private Setup.CliLocator _locator;
     private IProcessRunner _runner;
     private readonly Action<string> _openUrl;
     private readonly Action<string> _openLoginConsole;
@@ -23,10 +23,10 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
     /// it; the byte value only fills the slot.
     /// </summary>
     private readonly System.Collections.Concurrent.ConcurrentDictionary<IRunningProcess, byte> _running = new();
-    private ProviderStatus _status = new(ProviderState.NotInstalled, null, null);
+    private ProviderStatus _status = new(ProviderState.NeedsSetup, null, null);
 
     public ClaudeCodeProvider(
-        ClaudeCodeLocator locator,
+        Setup.CliLocator locator,
         IProcessRunner runner,
         Action<string> openUrl,
         Action<string> openLoginConsole)
@@ -41,7 +41,7 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
     public string Name => _locator.Definition.Name;
     public ProviderKind Kind => ProviderKind.Cli;
     public ProviderStatus Status => _status;
-    public ClaudeCodeInstall? Install { get; private set; }
+    public Setup.CliInstall? Install { get; private set; }
 
     public event EventHandler<ProviderStatus>? StatusChanged;
 
@@ -53,7 +53,7 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
     {
         Install = await _locator.LocateAsync(ct);
         SetStatus(Install is null
-            ? new ProviderStatus(ProviderState.Error, "見つかりません", ProviderErrorCode.NotInstalled)
+            ? new ProviderStatus(ProviderState.Error, "見つかりません", ProviderErrorCode.CliNotFound)
             : new ProviderStatus(ProviderState.Ready, Install.Version, null));
         return _status;
     }
@@ -72,7 +72,7 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
     public async Task LoginAsync(CancellationToken ct)
     {
         var install = await _locator.LocateAsync(ct);
-        if (install is null) throw new ProviderException(Id, ProviderErrorCode.NotInstalled);
+        if (install is null) throw new ProviderException(Id, ProviderErrorCode.CliNotFound);
         _openLoginConsole(install.Path);
     }
 
@@ -93,7 +93,7 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
     private ProviderException Failure(string output, CodePermission permission, string? detail)
     {
         if (Contains(output, "not logged in") || Contains(output, "/login") || Contains(output, "authenticat"))
-            return new ProviderException(Id, ProviderErrorCode.NotAuthenticated, detail);
+            return new ProviderException(Id, ProviderErrorCode.CliNotLoggedIn, detail);
 
         if (permission == CodePermission.ReadOnly && Contains(output, "permission"))
             return new ProviderException(Id, ProviderErrorCode.PermissionDenied, detail);
@@ -126,17 +126,17 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
         // Because this is an async iterator, these checks run on the first MoveNextAsync, not when
         // AskAsync is called.
         if (string.IsNullOrWhiteSpace(workingDirectory) || !Directory.Exists(workingDirectory))
-            throw new ProviderException(Id, ProviderErrorCode.NoWorkingDirectory, workingDirectory);
+            throw new ProviderException(Id, ProviderErrorCode.WorkingDirMissing, workingDirectory);
 
-        ClaudeCodeInstall? resolved = await _locator.LocateAsync(ct);
-        if (resolved is null) throw new ProviderException(Id, ProviderErrorCode.NotInstalled);
+        Setup.CliInstall? resolved = await _locator.LocateAsync(ct);
+        if (resolved is null) throw new ProviderException(Id, ProviderErrorCode.CliNotFound);
         // Stored so the Ready status in the finally block reports this run's version.
         Install = resolved;
 
         var args = ClaudeCodeArgs.Build(request.Options);
         var process = _runner.Start(resolved.Path, args, workingDirectory, request.Prompt);
         _running[process] = 0;
-        SetStatus(new ProviderStatus(ProviderState.Running, null, null));
+        SetStatus(new ProviderStatus(ProviderState.Busy, null, null));
 
         try
         {

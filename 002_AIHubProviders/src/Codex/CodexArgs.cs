@@ -50,8 +50,8 @@ public static partial class CodexArgs
     /// </summary>
     public static string SandboxOf(CodePermission permission) => permission switch
     {
-        CodePermission.Edit => "workspace-write",
-        CodePermission.Full => "danger-full-access",
+        CodePermission.AcceptEdits => "workspace-write",
+        CodePermission.BypassAll => "danger-full-access",
         _ => "read-only",
     };
 

@@ -21,7 +21,7 @@ public static partial class CodexErrorMapper
             Has(t, "401") || Has(t, "unauthorized") || Has(t, "authentication") ||
             Has(t, "sign in") || Has(t, "log in"))
         {
-            return ProviderErrorCode.NotLoggedIn;
+            return ProviderErrorCode.CliNotLoggedIn;
         }
 
         if (Has(t, "usage limit") || Has(t, "rate limit") ||
@@ -40,7 +40,7 @@ public static partial class CodexErrorMapper
         if (Has(t, "model") && (Has(t, "not supported") || Has(t, "not found") ||
             Has(t, "does not exist")))
         {
-            return ProviderErrorCode.ModelUnavailable;
+            return ProviderErrorCode.ModelNotFound;
         }
 
         // The bare word "network" matches anywhere, so this group catches broad wording.
@@ -48,13 +48,13 @@ public static partial class CodexErrorMapper
             Has(t, "dns error") || Has(t, "connection refused") ||
             Has(t, "connection reset") || Has(t, "network"))
         {
-            return ProviderErrorCode.NetworkError;
+            return ProviderErrorCode.Offline;
         }
 
         // Checked last, so "500 rate limit" becomes RateLimited. Word boundaries make "502" match
         // but not "5023".
         if (ServerStatus().IsMatch(t) || Has(t, "server error") || Has(t, "internal server"))
-            return ProviderErrorCode.ProviderUnavailable;
+            return ProviderErrorCode.ServerError;
 
         return ProviderErrorCode.Unknown;
     }

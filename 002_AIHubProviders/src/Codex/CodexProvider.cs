@@ -29,7 +29,7 @@ public sealed class CodexProvider(
     /// Used as a thread-safe set of live processes. The byte value is ignored.
     /// </summary>
     private readonly ConcurrentDictionary<IRunningProcess, byte> _running = new();
-    private ProviderStatus _status = new(ProviderState.NotReady, null, null);
+    private ProviderStatus _status = new(ProviderState.NeedsSetup, null, null);
 
     public string Id => locator.Definition.Id;
     public string Name => locator.Definition.Name;
@@ -42,8 +42,8 @@ public sealed class CodexProvider(
     {
         Install = await locator.LocateAsync(ct);
         SetStatus(Install is null
-            ? new ProviderStatus(ProviderState.NotDetected, "見つかりません",
-                ProviderErrorCode.CliNotInstalled)
+            ? new ProviderStatus(ProviderState.NeedsSetup, "見つかりません",
+                ProviderErrorCode.CliNotFound)
             : new ProviderStatus(ProviderState.Ready, Install.Version));
         return _status;
     }
@@ -72,21 +72,21 @@ public sealed class CodexProvider(
             workingDirectory = options.WorkingDirectory;
             // A project folder is never created here; it must already exist.
             if (!Directory.Exists(workingDirectory))
-                throw new ProviderException(Id, ProviderErrorCode.InvalidWorkingDirectory, workingDirectory);
+                throw new ProviderException(Id, ProviderErrorCode.WorkingDirMissing, workingDirectory);
             sandbox = CodexArgs.SandboxOf(options.Permission);
         }
 
         // The tool is located on every ask, which also refreshes Install for the Ready status set
         // in finally.
         var install = await locator.LocateAsync(ct)
-            ?? throw new ProviderException(Id, ProviderErrorCode.CliNotInstalled);
+            ?? throw new ProviderException(Id, ProviderErrorCode.CliNotFound);
         Install = install;
         var arguments = CodexArgs.Build(sandbox, options.Model, options.ResumeSessionId);
         IRunningProcess proc;
         // A Win32Exception while starting the process is reported as CliNotInstalled.
         try { proc = runner.Start(install.Path, arguments, workingDirectory, request.Prompt); }
         catch (System.ComponentModel.Win32Exception)
-        { throw new ProviderException(Id, ProviderErrorCode.CliNotInstalled); }
+        { throw new ProviderException(Id, ProviderErrorCode.CliNotFound); }
         _running[proc] = 0;
         SetStatus(new ProviderStatus(ProviderState.Busy, null));
 

@@ -101,7 +101,7 @@ public sealed class AppServerAuth
                 // The wait defaults to five minutes. A timeout raises TimeoutException, mapped
                 // below, while cancelling ct propagates OperationCanceledException.
                 return await done.Task.WaitAsync(timeout ?? DefaultLoginTimeout, ct)
-                    ? LoginOutcome.Success
+                    ? LoginOutcome.Succeeded
                     : LoginOutcome.Failed;
             }
             catch (TimeoutException)

@@ -22,8 +22,8 @@ public sealed record AppServerRunMode(AppServerSandbox Sandbox, string ApprovalP
     /// <summary>権限ごとの実行モード。</summary>
     public static AppServerRunMode ForWork(CodePermission permission) => permission switch
     {
-        CodePermission.WorkspaceWrite => new(AppServerSandbox.WorkspaceWrite, "on-request"),
-        CodePermission.FullAccess => new(AppServerSandbox.DangerFullAccess, "never"),
+        CodePermission.AcceptEdits => new(AppServerSandbox.WorkspaceWrite, "on-request"),
+        CodePermission.BypassAll => new(AppServerSandbox.DangerFullAccess, "never"),
         _ => new(AppServerSandbox.ReadOnly, "untrusted"),
     };
 

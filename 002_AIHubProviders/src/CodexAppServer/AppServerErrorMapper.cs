@@ -28,7 +28,7 @@ public static partial class AppServerErrorMapper
         if (tag.Contains("unauthorized") || Has(text, "not logged in") || Has(text, "401")
             || Has(text, "unauthorized") || Has(text, "sign in") || Has(text, "log in"))
         {
-            return ProviderErrorCode.AuthExpired;
+            return ProviderErrorCode.CliNotLoggedIn;
         }
 
         // 使用上限・受付制限・過負荷はまとめて RateLimited にする。
@@ -39,7 +39,7 @@ public static partial class AppServerErrorMapper
         }
 
         if (tag.Contains("contextwindow") || Has(text, "context length") || Has(text, "context window"))
-            return ProviderErrorCode.ContextLengthExceeded;
+            return ProviderErrorCode.ContextTooLong;
 
         // 未知のモデル。「model」と「not supported」や「not found」が同じ文面に現れるとき。
         if (Has(text, "model") && (Has(text, "not supported") || Has(text, "not found") || Has(text, "does not exist")))
@@ -49,7 +49,7 @@ public static partial class AppServerErrorMapper
         if (tag.Contains("connectionfailed") || tag.Contains("disconnected")
             || Has(text, "error sending request") || Has(text, "dns error") || Has(text, "network"))
         {
-            return ProviderErrorCode.NetworkError;
+            return ProviderErrorCode.Offline;
         }
 
         if (tag.Contains("internalservererror") || tag.Contains("serverunavailable")

@@ -155,7 +155,7 @@ public sealed class AppServerTurnStream : IDisposable
                 RebuildText();
                 // The step list is copied, so steps added later do not change an update already
                 // yielded.
-                yield return new ReplyUpdate(Text, Steps: _steps.ToList(), SessionId: sessionId);
+                yield return new ReplyUpdate(Text, false, Steps: _steps.ToList(), Usage: null, SessionId: sessionId);
             }
 
             // Events still queued after the turn end are not read.

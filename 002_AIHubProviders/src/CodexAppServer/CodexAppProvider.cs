@@ -60,14 +60,14 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
 
     public string Id => _locator.Definition.Id;
     public string Name => _locator.Definition.Name;
-    public ProviderKind Kind => ProviderKind.AppServer;
+    public ProviderKind Kind => ProviderKind.Cli;
     public ProviderStatus Status => _status;
     public event EventHandler<ProviderStatus>? StatusChanged;
 
     /// <summary>
     /// Stays NotInstalled until a readiness check or an ask sets a new status.
     /// </summary>
-    private ProviderStatus _status = new(ProviderState.NotInstalled);
+    private ProviderStatus _status = new(ProviderState.NeedsSetup);
 
     /// <summary>
     /// Starting the session doubles as the install check. A missing CLI is reported as SignedOut
@@ -81,8 +81,8 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
             var session = await GetSessionAsync(ct);
             var account = await Rpc(() => session.Auth.ReadAsync(ct));
             if (account.NeedsLogin)
-                SetStatus(new ProviderStatus(ProviderState.SignedOut, "ログインしていません",
-                                             ProviderErrorCode.NotLoggedIn));
+                SetStatus(new ProviderStatus(ProviderState.NeedsSetup, "ログインしていません",
+                                             ProviderErrorCode.CliNotLoggedIn));
             else
             {
                 // The CLI is located again only to show its version; if it is not found, the Ready
@@ -91,14 +91,14 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
                 SetStatus(new ProviderStatus(ProviderState.Ready, cli?.Version));
             }
         }
-        catch (ProviderException ex) when (ex.Code == ProviderErrorCode.NotInstalled)
+        catch (ProviderException ex) when (ex.Code == ProviderErrorCode.CliNotFound)
         {
-            SetStatus(new ProviderStatus(ProviderState.SignedOut, "見つかりません",
-                                         ProviderErrorCode.NotInstalled));
+            SetStatus(new ProviderStatus(ProviderState.NeedsSetup, "見つかりません",
+                                         ProviderErrorCode.CliNotFound));
         }
         catch (ProviderException ex)
         {
-            SetStatus(new ProviderStatus(ProviderState.Unavailable, ex.Detail, ex.Code));
+            SetStatus(new ProviderStatus(ProviderState.Error, ex.Detail, ex.Code));
         }
         return _status;
     }
@@ -166,7 +166,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
             // Checked before any session is started or status changes, so a bad folder fails
             // without side effects.
             if (!Directory.Exists(dir))
-                throw new ProviderException(Id, ProviderErrorCode.WorkingDirectoryInvalid, dir);
+                throw new ProviderException(Id, ProviderErrorCode.WorkingDirMissing, dir);
             mode = AppServerRunMode.ForWork(options.Permission);
         }
 
@@ -192,7 +192,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
             // The updates can finish without any end notice when the server exits mid-turn. The
             // last 200 characters of its error output are then kept in the message.
             var ended = turn.Stream.Ended
-                        ?? throw new ProviderException(Id, ProviderErrorCode.Interrupted,
+                        ?? throw new ProviderException(Id, ProviderErrorCode.ServerError,
                             "App Server が途中で終了しました: " + Trim(session.Rpc.StderrTail.Trim()));
             // Set before the failure check, so a turn the server already ended as failed is not
             // interrupted.
@@ -244,7 +244,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
                 // 指示の前にログインを確認する（未ログインなら認証エラーではなく未ログインで出す）
                 var account = await session.Auth.ReadAsync(ct);
                 if (account.NeedsLogin)
-                    throw new ProviderException(Id, ProviderErrorCode.NotLoggedIn, null);
+                    throw new ProviderException(Id, ProviderErrorCode.CliNotLoggedIn, null);
 
                 // スレッドを開き、そのスレッドの承認要求の追跡を始める
                 var threadId = await session.Conversation.OpenThreadAsync(
@@ -297,7 +297,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
             _session = null;
 
             var cli = await _locator.LocateAsync(ct)
-                      ?? throw new ProviderException(Id, ProviderErrorCode.NotInstalled, null);
+                      ?? throw new ProviderException(Id, ProviderErrorCode.CliNotFound, null);
             // 起動はタイムアウト付きで行う（呼び出し側の取消も効く）
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The start is cancelled after 30 seconds even if the caller never cancels.
@@ -311,12 +311,12 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
             catch (Win32Exception)
             {
                 // A Win32Exception from launching the process is reported as not installed.
-                throw new ProviderException(Id, ProviderErrorCode.NotInstalled, null);
+                throw new ProviderException(Id, ProviderErrorCode.CliNotFound, null);
             }
             catch (Exception ex) when (ex is RpcException or IOException or InvalidOperationException
                                           or OperationCanceledException && !ct.IsCancellationRequested)
             {
-                throw new ProviderException(Id, ProviderErrorCode.Interrupted,
+                throw new ProviderException(Id, ProviderErrorCode.ServerError,
                     "App Server を起動できませんでした: " + Trim(ex.Message));
             }
         }
@@ -354,7 +354,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
         }
         catch (IOException ex)
         {
-            throw new ProviderException(Id, ProviderErrorCode.Interrupted, Trim(ex.Message));
+            throw new ProviderException(Id, ProviderErrorCode.ServerError, Trim(ex.Message));
         }
     }
 

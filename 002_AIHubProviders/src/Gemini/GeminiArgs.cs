@@ -26,8 +26,8 @@ public static partial class GeminiArgs {
             "-p", PromptStub, "--output-format", "json",
             "--approval-mode",
             questionMode ? "plan" : permission switch {
-                CodePermission.Edit => "auto_edit",
-                CodePermission.FullAccess => "yolo",
+                CodePermission.AcceptEdits => "auto_edit",
+                CodePermission.BypassAll => "yolo",
                 _ => "default",
             },
         };

@@ -35,14 +35,14 @@ public sealed class GeminiCliProvider(
     /// Starts as Unavailable, so Status reports that until EnsureReadyAsync replaces it.
     /// </summary>
     private ProviderStatus _status = new(
-        ProviderState.Unavailable,
+        ProviderState.Error,
         "Google の規約上、Gemini CLI のログインは他社のアプリから使えません。「Gemini（API）」の行を使ってください。");
 
     public string Id => _locator.Definition.Id;
 
     public string Name => _locator.Definition.Name;
 
-    public ProviderKind Kind => ProviderKind.CliTool;
+    public ProviderKind Kind => ProviderKind.Cli;
 
     public ProviderStatus Status => _status;
 
@@ -52,13 +52,13 @@ public sealed class GeminiCliProvider(
     {
         // When not allowed, the tool is never looked up.
         if (!_allowed)
-            return SetStatus(new ProviderStatus(ProviderState.Unavailable,
+            return SetStatus(new ProviderStatus(ProviderState.Error,
                 "Google の規約上、Gemini CLI のログインは他社のアプリから使えません。「Gemini（API）」の行を使ってください。"));
 
         var cli = await _locator.LocateAsync(ct);
         return SetStatus(cli is null
-            ? new ProviderStatus(ProviderState.Unavailable, "見つかりません",
-                ProviderErrorCode.AppMissing)
+            ? new ProviderStatus(ProviderState.Error, "見つかりません",
+                ProviderErrorCode.CliNotFound)
             : new ProviderStatus(ProviderState.Ready, cli.Version));
     }
 
@@ -92,12 +92,12 @@ public sealed class GeminiCliProvider(
         if (ask)
             Directory.CreateDirectory(cwd);
         else if (!Directory.Exists(cwd))
-            throw new ProviderException(Id, ProviderErrorCode.WorkdirInvalid, cwd);
+            throw new ProviderException(Id, ProviderErrorCode.WorkingDirMissing, cwd);
 
         // Looked up again on each request, so a tool removed after EnsureReadyAsync still yields
         // AppMissing.
         var cli = await _locator.LocateAsync(ct)
-            ?? throw new ProviderException(Id, ProviderErrorCode.AppMissing);
+            ?? throw new ProviderException(Id, ProviderErrorCode.CliNotFound);
 
         IRunningProcess run;
         try
@@ -109,7 +109,7 @@ public sealed class GeminiCliProvider(
         }
         catch (Win32Exception)
         {
-            throw new ProviderException(Id, ProviderErrorCode.AppMissing);
+            throw new ProviderException(Id, ProviderErrorCode.CliNotFound);
         }
 
         using (run)
@@ -145,7 +145,7 @@ public sealed class GeminiCliProvider(
 
             // One update carries the full text, the flag true, no work steps and the parsed usage.
             yield return new ReplyUpdate(parsed.Text, true,
-                Array.Empty<WorkStep>(), parsed.Usage);
+                Array.Empty<WorkStep>(), parsed.Usage, null);
         }
     }
 }

@@ -60,7 +60,7 @@ internal static class ApiHttp
         }
         catch (JsonException e)
         {
-            throw new ProviderException(providerId, ProviderErrorCode.MalformedResponse,
+            throw new ProviderException(providerId, ProviderErrorCode.Unknown,
                 "unreadable response: " + e.Message);
         }
     }

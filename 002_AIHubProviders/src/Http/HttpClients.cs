@@ -43,13 +43,13 @@ public static class HttpClients
         {
             ProviderException pe => pe,
             HttpRequestException { HttpRequestError: HttpRequestError.NameResolutionError or HttpRequestError.ConnectionError } =>
-                new ProviderException(providerId, ProviderErrorCode.NetworkError, ex.Message),
+                new ProviderException(providerId, ProviderErrorCode.Offline, ex.Message),
             HttpRequestException when ex.InnerException is SocketException =>
-                new ProviderException(providerId, ProviderErrorCode.NetworkError, ex.Message),
+                new ProviderException(providerId, ProviderErrorCode.Offline, ex.Message),
             HttpRequestException =>
-                new ProviderException(providerId, ProviderErrorCode.ProviderUnavailable, ex.Message),
+                new ProviderException(providerId, ProviderErrorCode.ServerError, ex.Message),
             TimeoutException or TaskCanceledException =>
-                new ProviderException(providerId, ProviderErrorCode.NetworkError, ex.Message),
-            _ => new ProviderException(providerId, ProviderErrorCode.MalformedResponse, ex.Message),
+                new ProviderException(providerId, ProviderErrorCode.Offline, ex.Message),
+            _ => new ProviderException(providerId, ProviderErrorCode.Unknown, ex.Message),
         };
 }

@@ -18,20 +18,20 @@ public static class HttpErrorMapper
         // without a known phrase, and any unlisted status, ends as MalformedResponse.
         return status switch
         {
-            401 or 403 => ProviderErrorCode.AuthenticationFailed,
-            402 => ProviderErrorCode.QuotaBillingError,
-            404 => ProviderErrorCode.ModelUnavailable,
-            429 when Contains(body, "insufficient_quota") => ProviderErrorCode.QuotaBillingError,
+            401 or 403 => ProviderErrorCode.InvalidKey,
+            402 => ProviderErrorCode.InsufficientCredit,
+            404 => ProviderErrorCode.ModelNotFound,
+            429 when Contains(body, "insufficient_quota") => ProviderErrorCode.InsufficientCredit,
             429 => ProviderErrorCode.RateLimited,
             529 => ProviderErrorCode.RateLimited,
-            >= 500 and <= 599 => ProviderErrorCode.ProviderUnavailable,
+            >= 500 and <= 599 => ProviderErrorCode.ServerError,
             // Anthropic signals an exhausted balance as a 400 invalid_request_error
             // (message="Your credit balance is too low..."), NOT a 402 or a 429.
-            400 when Contains(body, "credit balance") => ProviderErrorCode.QuotaBillingError,
+            400 when Contains(body, "credit balance") => ProviderErrorCode.InsufficientCredit,
             400 when Contains(body, "context_length_exceeded")
                      || Contains(body, "maximum context length")
-                     || Contains(body, "prompt is too long") => ProviderErrorCode.ContextTooLarge,
-            _ => ProviderErrorCode.MalformedResponse,
+                     || Contains(body, "prompt is too long") => ProviderErrorCode.ContextTooLong,
+            _ => ProviderErrorCode.Unknown,
         };
     }
 

@@ -17,7 +17,7 @@ namespace AIHub.Providers.Http;
 //   ここでは次の要素を待つ時間にだけ上限を置き、毎回の待機を後始末する。
 public static class StallGuard {
     public static async IAsyncEnumerable<T> WithIdleTimeout<T>(
-        IAsyncEnumerable<T> source, TimeSpan idle, string providerId,
+        this IAsyncEnumerable<T> source, TimeSpan idle, string providerId,
         [EnumeratorCancellation] CancellationToken ct, TimeProvider? time = null) {
         using var guard = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var enumerator = source.GetAsyncEnumerator(guard.Token);
@@ -41,7 +41,7 @@ public static class StallGuard {
                         // block disposes the enumerator.
                         await nextTask.ConfigureAwait(false);
                     } catch (OperationCanceledException) { }
-                    throw new ProviderException(providerId, ProviderErrorCode.Timeout);
+                    throw new ProviderException(providerId, ProviderErrorCode.Stalled);
                 }
                 await idleGuard.CancelAsync().ConfigureAwait(false);
                 if (!await nextTask.ConfigureAwait(false)) break;

@@ -25,7 +25,7 @@ public sealed class LocalProvider(LocalModel model, HttpClient http) : IAiProvid
     public string Name => Model.Model + "（" + Model.ServerName + "）";
     public ProviderKind Kind => ProviderKind.Local;
 
-    private ProviderStatus _status = new(ProviderState.NotInstalled, null, null);
+    private ProviderStatus _status = new(ProviderState.NeedsSetup, null, null);
     public ProviderStatus Status => _status;
     public event EventHandler<ProviderStatus>? StatusChanged;
 
@@ -57,7 +57,7 @@ public sealed class LocalProvider(LocalModel model, HttpClient http) : IAiProvid
 
         var api = new ApiChatRequest(Model.Model, messages, MaxOutputTokens);
 
-        SetStatus(new ProviderStatus(ProviderState.Running, null, null));
+        SetStatus(new ProviderStatus(ProviderState.Busy, null, null));
         var text = new System.Text.StringBuilder();
         UsageInfo? usage = null;
         try
@@ -70,10 +70,10 @@ public sealed class LocalProvider(LocalModel model, HttpClient http) : IAiProvid
                 // The catch wraps only MoveNextAsync because C# forbids yield return inside a try
                 // block that has a catch clause.
                 try { next = await deltas.MoveNextAsync(); }
-                catch (ProviderException e) when (e.Code == ProviderErrorCode.AuthFailed)
+                catch (ProviderException e) when (e.Code == ProviderErrorCode.InvalidKey)
                 {
                     // Reading as "Anthropic rejected your key" is wrong for a local model: there is no key at all.
-                    throw new ProviderException(Id, ProviderErrorCode.ProviderLocalFault, Model.ServerName);
+                    throw new ProviderException(Id, ProviderErrorCode.Unknown, Model.ServerName);
                 }
                 if (!next) break;
 
@@ -84,14 +84,14 @@ public sealed class LocalProvider(LocalModel model, HttpClient http) : IAiProvid
 
                 text.Append(deltas.Current.Text);
                 // Each update carries the whole text so far, not just the new chunk.
-                yield return new ReplyUpdate(text.ToString(), Done: false, [], null);
+                yield return new ReplyUpdate(text.ToString(), Done: false, [], null, null);
             }
 
-            yield return new ReplyUpdate(text.ToString(), Done: true, Array.Empty<WorkStep>(), usage);
+            yield return new ReplyUpdate(text.ToString(), Done: true, Array.Empty<WorkStep>(), usage, null);
         }
         finally
         {
-            SetStatus(new ProviderStatus(ProviderState.NotInstalled, null, null));
+            SetStatus(new ProviderStatus(ProviderState.NeedsSetup, null, null));
         }
     }
 }
