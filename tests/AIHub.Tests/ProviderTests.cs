@@ -152,14 +152,18 @@ public sealed class CliProviderTests : IClassFixture<Stubs>, IDisposable
             _hub.Event("reply.error", e => e.GetProperty("replyId").GetString() == replyId));
     }
 
-    [Fact]
-    public async Task ClaudeCodeAnswersInBothModesAndEditsOnlyInWorkMode()
+    [Theory]
+    [InlineData("claude-code", "claude-stub-note.md")]
+    [InlineData("codex", "codex-stub-note.md")]
+    [InlineData("codex-app", "codex-stub-note.md")]
+    public async Task CodingCliAnswersInBothModesAndEditsOnlyInWorkMode(string providerId, string note)
     {
-        var ask = await Reply("tidy the notes", "claude-code", "ask");
+        await _hub.Call("provider.setEnabled", new { providerId, enabled = true });
+        var ask = await Reply("tidy the notes", providerId, "ask");
         Assert.Contains("stub reply to: tidy the notes", ask.GetProperty("text").GetString());
-        Assert.False(File.Exists(Path.Combine(_hub.Paths.LocalRoot, "claude-stub-note.md")));
-        await Reply("now edit", "claude-code", "work");
-        Assert.Contains("stub reply to: now edit", File.ReadAllText(Path.Combine(_hub.Paths.LocalRoot, "claude-stub-note.md")));
+        Assert.False(File.Exists(Path.Combine(_hub.Paths.LocalRoot, note)));
+        await Reply("now edit", providerId, "work");
+        Assert.Contains("stub reply to: now edit", File.ReadAllText(Path.Combine(_hub.Paths.LocalRoot, note)));
     }
 
     [Fact]
@@ -170,11 +174,15 @@ public sealed class CliProviderTests : IClassFixture<Stubs>, IDisposable
         Assert.Equal(GeminiPolicy.BlockedMessage, view.GetProperty("detail").GetString());
     }
 
-    [Fact]
-    public async Task AFailingCliBecomesTheNoticeItMapsTo()
+    [Theory]
+    [InlineData("claude-code")]
+    [InlineData("codex")]
+    [InlineData("codex-app")]
+    public async Task AFailingCliBecomesTheNoticeItMapsTo(string providerId)
     {
         Environment.SetEnvironmentVariable("AIHUB_STUB_FAIL", "1");
-        try { Assert.Equal("cliNotLoggedIn", (await Reply("hi", "claude-code", "ask")).GetProperty("notice").GetProperty("code").GetString()); }
+        await _hub.Call("provider.setEnabled", new { providerId, enabled = true });
+        try { Assert.Equal("cliNotLoggedIn", (await Reply("hi", providerId, "ask")).GetProperty("notice").GetProperty("code").GetString()); }
         finally { Environment.SetEnvironmentVariable("AIHUB_STUB_FAIL", null); }
     }
 
