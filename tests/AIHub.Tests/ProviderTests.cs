@@ -5,6 +5,9 @@
  */
 using System.Text.Json;
 using AIHub.Core.Catalog;
+using AIHub.Core.Models;
+using AIHub.Providers.ChatGptPlan;
+using AIHub.Providers.Http;
 using AIHub.Providers.Gemini;
 using Xunit;
 
@@ -131,6 +134,24 @@ public sealed class ProviderTests : IClassFixture<Stubs>, IDisposable
         Assert.Equal(["done", "failed"], replies.OrderBy(r => r.GetProperty("provider").GetString()).Select(r => r.GetProperty("status").GetString()));
         Assert.Equal("notFound", await _hub.Refused("chat.send", new { chatId = "nope", text = "x", targets = new[] { Target("anthropic") } }));
         Assert.Equal("badArgs", await _hub.Refused("chat.send", new { text = "x", targets = new[] { Target("anthropic", "work") } }));
+    }
+
+    [Fact]
+    public async Task ChatGptPlanSignsInThroughTheLoopbackAndAnswers()
+    {
+        using var browser = new HttpClient();
+        var signIn = Task.CompletedTask;
+        var def = CatalogLoader.LoadBundled().Providers.Single(p => p.Id == "chatgpt-plan");
+        var plan = new ChatGptPlanProvider(def, _hub.Secrets, HttpClients.Create(), url => signIn = browser.GetAsync(url),
+            new PlanEndpoints(_stubs.BaseUrl, _stubs.BaseUrl + "/v1"));
+        Assert.Equal(ProviderState.NeedsSetup, (await plan.EnsureReadyAsync(default)).State);
+        await plan.SignInAsync(default);
+        await signIn;
+        Assert.Equal(ProviderState.Ready, (await plan.EnsureReadyAsync(default)).State);
+        var text = "";
+        await foreach (var u in plan.AskAsync(new AskRequest("c1", [], "plan question", new AskOptions("gpt-5", "", CodePermission.ReadOnly, null)), default))
+            text += u.Text;
+        Assert.Contains("stub reply to: plan question", text);
     }
 }
 
