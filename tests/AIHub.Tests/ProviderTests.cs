@@ -219,6 +219,7 @@ public sealed class CliProviderTests : IClassFixture<Stubs>, IDisposable
             var replyId = sent.GetProperty("replyIds").GetProperty("claude-code").GetString();
             await _hub.Event("reply.delta", e => e.GetProperty("replyId").GetString() == replyId);
             Assert.Equal("busy", await _hub.Refused("chat.send", new { chatId, text = "again", targets = new[] { new { providerId = "claude-code" } } }));
+            Assert.False((await _hub.Call("updates.applyApp")).GetProperty("applied").GetBoolean());
             await _hub.Call("chat.stop", new { chatId, providerId = "claude-code" });
             Assert.Equal("stopped", (await _hub.Event("reply.done", e => e.GetProperty("replyId").GetString() == replyId)).GetProperty("status").GetString());
         }
