@@ -240,8 +240,8 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
                 ? false
                 : status.State is ProviderState.Ready or ProviderState.Busy ? true : (bool?)null;
 
-            // No setup block while the plan still needs installing.
-            var setup = status.State == ProviderState.NeedsSetup ? null
+            // No setup block while the plan has not been checked yet.
+            var setup = instance == null ? null
                 : new SetupView(Installed: true, LoggedIn: ready, Version: null, CanInstall: false);
 
             return new ProviderView(
@@ -265,7 +265,8 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
         var install = (instance as ClaudeCodeProvider)?.Install;
         // Installed is false only for the Missing error; unlike the plan, only Ready, not Busy,
         // counts as ready. ManagedInstall marks the two ids InstallAsync can install.
-        var working = status.State == ProviderState.NeedsSetup ? null
+        // No setup block before the first check.
+        var working = instance == null ? null
             : new SetupView(
                 Installed: status.Error != ProviderErrorCode.CliNotFound,
                 LoggedIn: status.Error == ProviderErrorCode.CliNotLoggedIn ? false

@@ -226,10 +226,28 @@ public sealed class CliProviderTests : IClassFixture<Stubs>, IDisposable
         finally { Environment.SetEnvironmentVariable("AIHUB_STUB_DELAY", null); }
     }
 
+    private static JsonElement SetupOf(JsonElement views, string id) =>
+        views.EnumerateArray().Single(v => v.GetProperty("id").GetString() == id).GetProperty("setup");
+
     [Fact]
     public async Task LoginAndInstallRunTheirConsoles()
     {
-        await _hub.Call("provider.refreshLocal");
+        Environment.SetEnvironmentVariable("AIHUB_STUB_FAIL", "1");
+        try
+        {
+            var views = await _hub.Call("provider.refreshLocal");
+            Assert.False(SetupOf(views, "codex-app").GetProperty("loggedIn").GetBoolean());
+            Assert.False(SetupOf(views, "chatgpt-plan").GetProperty("loggedIn").GetBoolean());
+        }
+        finally { Environment.SetEnvironmentVariable("AIHUB_STUB_FAIL", null); }
+        using var bundled = typeof(CatalogLoader).Assembly.GetManifestResourceStream("AIHub.Core.catalog.json")!;
+        var json = new StreamReader(bundled).ReadToEnd().Replace("PATH:codex", "PATH:no-codex");
+        using (var bare = new Hub(() => CatalogLoader.Parse(json)))
+        {
+            var codex = SetupOf(await bare.Call("provider.refreshLocal"), "codex");
+            Assert.False(codex.GetProperty("installed").GetBoolean());
+            Assert.True(codex.GetProperty("canInstall").GetBoolean());
+        }
         await _hub.Call("provider.login", new { providerId = "claude-code" });
         Assert.Contains(_hub.Opened, o => o.StartsWith("console:") && o.EndsWith("claude"));
         await _hub.Call("provider.install", new { providerId = "claude-code" });
