@@ -24,6 +24,7 @@ public sealed class ProviderTests : IClassFixture<Stubs>, IDisposable
         using var bundled = typeof(CatalogLoader).Assembly.GetManifestResourceStream("AIHub.Core.catalog.json")!;
         var json = new StreamReader(bundled).ReadToEnd()
             .Replace("https://api.anthropic.com", stubs.BaseUrl).Replace("https://api.openai.com", stubs.BaseUrl)
+            .Replace("https://generativelanguage.googleapis.com", stubs.BaseUrl)
             .Replace("http://127.0.0.1:11434", stubs.BaseUrl + "/local").Replace("http://127.0.0.1:1234", "http://127.0.0.1:9");
         _hub = new Hub(() => CatalogLoader.Parse(json));
     }
@@ -47,6 +48,7 @@ public sealed class ProviderTests : IClassFixture<Stubs>, IDisposable
     [Theory]
     [InlineData("anthropic")]
     [InlineData("openai")]
+    [InlineData("gemini")]
     public async Task KeysAreCheckedWithTheProviderStoredTestedAndRemoved(string id)
     {
         Assert.Equal("badArgs", await _hub.Refused("provider.setKey", new { providerId = id, key = "sk bad" }));
