@@ -5,6 +5,7 @@
  */
 using System.Text.Json;
 using AIHub.Core.Models;
+using AIHub.Core.Ui;
 using Xunit;
 
 namespace AIHub.Tests;
@@ -24,6 +25,9 @@ public sealed class CoreTests : IDisposable
         Assert.Equal("Ctrl+Space", r.GetProperty("settings").GetProperty("hotkey").GetString());
         Assert.Equal("first", r.GetProperty("chats")[0].GetProperty("title").GetString());
         Assert.Equal(6, r.GetProperty("wallpapers").GetArrayLength());
+        var ui = new UiResources(typeof(UiResources).Assembly);
+        Assert.All(r.GetProperty("wallpapers").EnumerateArray(), w => Assert.All(new[] { "url", "blurUrl" },
+            k => Assert.True(ui.Resolver.TryResolve(new Uri(w.GetProperty(k).GetString()!), out var image) && image.ContentType == "image/jpeg")));
         Assert.Equal("1.0.0", r.GetProperty("updates").GetProperty("appVersion").GetString());
         Assert.Equal(0, r.GetProperty("prompts").GetArrayLength());
         Assert.Equal(0, r.GetProperty("webPanels").GetArrayLength());

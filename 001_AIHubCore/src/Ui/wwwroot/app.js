@@ -100,7 +100,7 @@ function renderChats() {
   const list = S.chats.filter(c => show || !c.archived).sort((a, b) => (b.pinned ? 1 : 0) - (a.pinned ? 1 : 0));
   $('#chats').replaceChildren(...list.map(c => h('div', { className: 'chat' + (S.chat && S.chat.id === c.id ? ' cur' : ''), onclick: () => { if (S.webMode) setWebMode(false); openChat(c.id); } },
     h('span', { title: c.title }, (c.pinned ? '📌 ' : '') + c.title),
-    btn('✎', e => { e.stopPropagation(); const title = prompt('新しい名前', c.title); if (title != null) call('chat.rename', { chatId: c.id, title }).then(x => { upsert(S.chats, x); renderChats(); }); }),
+    btn('✎', e => { e.stopPropagation(); const title = prompt('新しい名前', c.title); if (title != null) call('chat.rename', { chatId: c.id, title }).then(x => { upsert(S.chats, x); if (S.chat && S.chat.id === x.id) { S.chat.title = x.title; renderChat(); } renderChats(); }); }),
     btn(c.pinned ? '留め外す' : '留める', e => { e.stopPropagation(); call('chat.pin', { chatId: c.id, pinned: !c.pinned }).then(x => { upsert(S.chats, x); renderChats(); }); }),
     btn(c.archived ? '戻す' : 'しまう', e => { e.stopPropagation(); call('chat.archive', { chatId: c.id, archived: !c.archived }).then(x => { upsert(S.chats, x); renderChats(); }); }),
     btn('🗑', e => { e.stopPropagation(); if (confirm('消しますか？')) call('chat.delete', { chatId: c.id }).then(() => { S.chats = S.chats.filter(x => x.id !== c.id); if (S.chat && S.chat.id === c.id) newChat(); renderChats(); }); }))));
@@ -284,7 +284,7 @@ function settingsView() {
 function updatesView() {
   const u = S.updates, a = u && u.appUpdate;
   return [h('h3', {}, '更新'), h('div', {}, 'アプリ ' + (u ? u.appVersion : '?') + ' · データ ' + (u && u.dataVersion != null ? u.dataVersion : '-') + ' (' + (u ? u.dataStatus : '') + ')'),
-    a && h('div', {}, '新しい版 ' + a.version + (a.ready ? ' の準備ができました' : ' を受け取り中 ' + a.progress + '%')),
+    a ? h('div', {}, '新しい版 ' + a.version + (a.ready ? ' の準備ができました' : ' を受け取り中 ' + a.progress + '%')) : '',
     h('div', { className: 'row' }, btn('今すぐ確かめる', () => call('updates.checkNow', {}).then(on['updates.status'])),
       a && a.ready && btn('入れ替えて起動し直す', () => call('updates.applyApp', {}).then(r => r.applied || toast({ text: '返答中は入れ替えられません。あとでどうぞ。', actions: [] }))))];
 }
