@@ -8,7 +8,8 @@
 # /api/tags, /api/version). Usage: api_server.py PORT [--open]; PORT 0 picks one. Prints "PORT n".
 # Env: AIHUB_STUB_KEYS (good keys, default sk-stub-good), AIHUB_STUB_MODELS, AIHUB_STUB_LOCAL_MODELS,
 # AIHUB_STUB_TOKEN_TTL, AIHUB_STUB_DELAY (s between chunks), AIHUB_STUB_FAIL=1 (sign-in refused).
-# A prompt holding STUB_STATUS=429[:text+words] makes the service fail with that status/text.
+# A prompt holding STUB_STATUS=429[:text+words] makes the service fail with that status/text;
+# one holding STUB_DELAY=s waits s seconds between its chunks.
 import base64, hashlib, json, os, re, secrets, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlencode, urlsplit
@@ -85,7 +86,7 @@ class H(BaseHTTPRequestHandler):
         self.end_headers(); self.close_connection = True
         for name, data in events:
             s = (f"event: {name}\n" if name else "") + "data: " + (data if isinstance(data, str) else json.dumps(data)) + "\n\n"
-            self.wfile.write(s.encode()); self.wfile.flush(); time.sleep(DELAY)
+            self.wfile.write(s.encode()); self.wfile.flush(); time.sleep(getattr(self, "delay", DELAY))
     def body(self):
         if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
             return self.rfile.read(int(self.headers.get("Content-Length") or 0))
@@ -134,6 +135,7 @@ class H(BaseHTTPRequestHandler):
         if not users: return self.err(400, "messages: at least one user message is required")
         if "missing" in model: return self.err(404, f"model: {model} not found")
         if (m := marker(users[-1])): return self.err(*m)
+        if (m := re.search(r"STUB_DELAY=([\d.]+)", users[-1])): self.delay = float(m[1])
         return model, text, n_in
 
     def anthropic(self, js):

@@ -136,6 +136,11 @@ public sealed class ProviderTests : IClassFixture<Stubs>, IDisposable
         Assert.Equal(["done", "failed"], replies.OrderBy(r => r.GetProperty("provider").GetString()).Select(r => r.GetProperty("status").GetString()));
         Assert.Equal("notFound", await _hub.Refused("chat.send", new { chatId = "nope", text = "x", targets = new[] { Target("anthropic") } }));
         Assert.Equal("badArgs", await _hub.Refused("chat.send", new { text = "x", targets = new[] { Target("anthropic", "work") } }));
+        var slow = await _hub.Call("chat.send", new { text = "STUB_DELAY=0.5 a long answer", targets = new[] { Target("anthropic") } });
+        var slowId = slow.GetProperty("replyIds").GetProperty("anthropic").GetString();
+        await _hub.Event("reply.delta", e => e.GetProperty("replyId").GetString() == slowId);
+        await _hub.Call("chat.stop", new { chatId = slow.GetProperty("chatId").GetString() });
+        Assert.Equal("stopped", (await _hub.Event("reply.done", e => e.GetProperty("replyId").GetString() == slowId)).GetProperty("status").GetString());
     }
 
     [Fact]

@@ -27,6 +27,8 @@ public sealed class ChatService
     /// refuse a second send, and Stop uses it to find the replies to cancel.
     /// </summary>
     private readonly ConcurrentDictionary<(string ChatId, string ProviderId), (CancellationTokenSource Cts, Task Task)> _inflight = new();
+    /// <summary>Held from the busy check until the entries are added, so two sends cannot both pass it.</summary>
+    private readonly Lock _gate = new();
 
     public ChatService(ChatStore store, IProviderRegistry providers, IHubEvents events, TimeProvider time)
     {
@@ -63,6 +65,7 @@ public sealed class ChatService
             resolved.Add((send, provider));
         }
 
+        using var gate = this._gate.EnterScope();
         // A new chat has no running replies, so the busy check only applies to an existing chatId.
         if (chatId is not null)
         {
@@ -123,8 +126,8 @@ public sealed class ChatService
             if (providerId is null || key.ProviderId == providerId)
             {
                 // Cancel only signals the token. The entry is removed and disposed by the reply's
-                // own finally block.
-                value.Cts.Cancel();
+                // own finally block, so a reply that has just ended may already be disposed.
+                try { value.Cts.Cancel(); } catch (ObjectDisposedException) { }
             }
         }
     }

@@ -195,10 +195,11 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
         finally
         {
             // Also runs when the consumer stops enumerating early, so the process is always
-            // released and the status returns to Ready even after a failure.
+            // released and the status returns to Ready even after a failure, once no other
+            // request is still running.
             _running.TryRemove(process, out _);
             process.Dispose();
-            SetStatus(new ProviderStatus(ProviderState.Ready, Install?.Version, null));
+            if (_running.IsEmpty) SetStatus(new ProviderStatus(ProviderState.Ready, Install?.Version, null));
         }
     }
 }

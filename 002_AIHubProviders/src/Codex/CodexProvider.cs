@@ -3,8 +3,8 @@
  * it writes to stdout into a growing series of ReplyUpdate values. AskAsync picks a working folder
  * and sandbox level, locates the executable again, and starts the process with the prompt. It
  * keeps the process in _running until the run ends so that Dispose can kill any that are still
- * running. Status goes to Busy when a process starts and back to Ready in the finally block, and
- * StatusChanged is raised on every change.
+ * running. Status goes to Busy when a process starts and back to Ready in the finally block once
+ * none is left, and StatusChanged is raised on every change.
  */
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
@@ -142,8 +142,9 @@ public sealed class CodexProvider(
         {
             _running.TryRemove(proc, out _);
             proc.Dispose();
-            // The status is reset to Ready even after a failure or cancellation.
-            SetStatus(new ProviderStatus(ProviderState.Ready, Install?.Version));
+            // The status is reset to Ready even after a failure or cancellation, once no other
+            // ask is still running.
+            if (_running.IsEmpty) SetStatus(new ProviderStatus(ProviderState.Ready, Install?.Version));
         }
     }
 

@@ -41,8 +41,19 @@ internal static class ApiHttp
             var status = (int)response.StatusCode;
             // The body is read before disposal so the mapper can inspect its text, for example for
             // quota or context-length messages; the caller never receives this response.
-            var body = await response.Content.ReadAsStringAsync(ct);
-            response.Dispose();
+            string body;
+            try
+            {
+                body = await response.Content.ReadAsStringAsync(ct);
+            }
+            catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
+            {
+                throw HttpClients.ToProviderException(e, providerId);
+            }
+            finally
+            {
+                response.Dispose();
+            }
             throw new ProviderException(providerId, HttpErrorMapper.Map(status, body),
                 $"HTTP {status}", status);
         }

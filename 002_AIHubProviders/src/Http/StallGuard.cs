@@ -1,8 +1,9 @@
 /*
  * Wraps an async stream so that only the wait for each next item is bounded by an idle limit, not
  * the whole stream. Each pass races MoveNextAsync against a delay tied to its own linked token. If
- * the delay wins and the caller has not cancelled, the shared guard token cancels the source
- * enumerator. The pending move is then drained, and a ProviderException with Timeout is thrown.
+ * the delay wins, the shared guard token cancels the source enumerator and the pending move is
+ * drained. A caller cancel then surfaces as OperationCanceledException; otherwise a
+ * ProviderException with Stalled is thrown.
  */
 using System.Runtime.CompilerServices;
 using AIHub.Core.Models;
@@ -33,14 +34,14 @@ public static class StallGuard {
                 if (!ReferenceEquals(completed, nextTask)) {
                     // A delay that ended because the caller cancelled surfaces as
                     // OperationCanceledException rather than as a timeout.
-                    ct.ThrowIfCancellationRequested();
-                    fired = true;
+                    fired = !ct.IsCancellationRequested;
                     await guard.CancelAsync().ConfigureAwait(false);
                     try {
                         // Awaiting the cancelled move lets the source settle before the finally
                         // block disposes the enumerator.
                         await nextTask.ConfigureAwait(false);
                     } catch (OperationCanceledException) { }
+                    ct.ThrowIfCancellationRequested();
                     throw new ProviderException(providerId, ProviderErrorCode.Stalled);
                 }
                 await idleGuard.CancelAsync().ConfigureAwait(false);
