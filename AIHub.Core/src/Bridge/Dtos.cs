@@ -10,7 +10,7 @@ using AIHub.Core.Settings;
 
 namespace AIHub.Core.Bridge;
 
-/// <summary>The bridge response/event shapes (PROTOCOL.md). Secrets never appear — only booleans.</summary>
+/// <summary>The bridge response/event shapes. Secrets never appear — only booleans.</summary>
 public sealed record CliView(string Path, string Version);
 
 /// <summary>

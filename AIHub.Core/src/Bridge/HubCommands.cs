@@ -22,7 +22,7 @@ using AIHub.Core.Models;
 using AIHub.Core.Notices;
 using AIHub.Core.Settings;
 
-/// <summary>受け付けるコマンドの登録（仕様書 4.2）。引数はここで形を確かめる。</summary>
+/// <summary>受け付けるコマンドの登録。引数はここで形を確かめる。</summary>
 public static class HubCommands
 {
     /// <summary>
@@ -85,7 +85,7 @@ public static class HubCommands
         Handle("chat.open", a => ChatDetailView.Of(
             s.Chats.GetChat(Args.Str(a, "chatId")) ?? throw NotFound()));
 
-        // --- 会話の操作（仕様書 4.2.2） ---
+        // --- 会話の操作 ---
         Handle("chat.rename", a =>
         {
             // Checking existence first means an unknown id is refused as notFound before Rename
@@ -125,7 +125,7 @@ public static class HubCommands
             return null;
         });
 
-        // --- 送信（仕様書 4.20） ---
+        // --- 送信 ---
         HandleAsync("chat.send", async a =>
         {
             // 会話を選んでいないときは、新しい会話を次に作る目印として null を渡す。
@@ -145,7 +145,7 @@ public static class HubCommands
                 // A missing mode counts as "ask"; any other value than ask or work is refused.
                 if (mode is not ("ask" or "work")) throw BadArgs("mode は ask か work です。");
 
-                // チャットモード（仕様書 1.4）。読み取り専用、専用フォルダに固定。
+                // チャットモード。読み取り専用、専用フォルダに固定。
                 if (mode == "ask")
                 {
                     // Every ask target shares this one folder under LocalRoot, and CreateDirectory
@@ -184,7 +184,7 @@ public static class HubCommands
             return null;
         });
 
-        // --- ツール（仕様書 4.3） ---
+        // --- ツール ---
         HandleAsync("provider.setKey", async a =>
         {
             // The id must match a provider view before the key is looked at.
@@ -202,7 +202,7 @@ public static class HubCommands
             // Refreshing after SetKey lets the provider views pick up the new key before the
             // status is published and returned.
             await s.Providers.RefreshAsync(CancellationToken.None);
-            d.Publish("provider.status", s.Providers.ViewOf(id));
+            d.Publish(HubEventNames.ProviderStatus, s.Providers.ViewOf(id));
             return new { Models = models };
         });
 
@@ -236,7 +236,7 @@ public static class HubCommands
             // A stale selection only raises a notice; the model list is still returned and the
             // stored model is left as is.
             if (selected != null && !models.Contains(selected))
-                d.Publish("notice", NoticeCatalog.ForError(ProviderErrorCode.ModelNotFound, id,
+                d.Publish(HubEventNames.Notice, NoticeCatalog.ForError(ProviderErrorCode.ModelNotFound, id,
                     s.Providers.ViewOf(id).Name));
             return models;
         });
@@ -347,7 +347,7 @@ public static class HubCommands
             return null;
         });
 
-        // --- 見た目と動き（仕様書 4.4） ---
+        // --- 見た目と動き ---
         Handle("settings.get", _ => SettingsView.Of(s.Settings.Load()));
 
         Handle("settings.set", a =>
@@ -394,7 +394,7 @@ public static class HubCommands
                 // The previous file name is captured inside the update callback, from the same
                 // settings value the change is applied to.
                 old = x.Wallpaper.CustomFile;
-                return x with { Wallpaper = x.Wallpaper with { Id = "custom", CustomFile = fileName } };
+                return x with { Wallpaper = x.Wallpaper with { Id = Wallpapers.CustomId, CustomFile = fileName } };
             });
             // 入れ替えたので、使わなくなった前の絵は消す。名前で削るのは、
             // 組み込みの絵やユーザーフォルダのほかのファイルを巻き込まないため。
@@ -404,7 +404,7 @@ public static class HubCommands
             return SettingsView.Of(settings);
         });
 
-        // --- 定型文（仕様書 4.2.2） ---
+        // --- 定型文 ---
         Handle("prompts.list", _ => s.Chats.ListPrompts().Select(PromptView.Of).ToList());
 
         Handle("prompts.save", a =>
@@ -434,7 +434,7 @@ public static class HubCommands
             return null;
         });
 
-        // --- 更新（仕様書 4.6 / 4.7） ---
+        // --- 更新 ---
         HandleAsync("updates.checkNow", async _ => await s.Updates.CheckNowAsync());
         // 返答を作っている最中は入れ替えない（返答が途中で切れるため）。あとでもう一度どうぞと返す。
         Handle("updates.applyApp", _ => new { Applied = !s.ChatService.IsBusy && s.Updates.ApplyAppUpdate() });
@@ -448,8 +448,8 @@ public static class HubCommands
         });
     }
 
-    /// <summary>自分の PC に置くローカル AI（OpenAI 互換 API）のアドレスを、留めて使う形に整える
-    /// （仕様書 4.3.6）。自分の PC か LAN の中の番地だけ通す。
+    /// <summary>自分の PC に置くローカル AI（OpenAI 互換 API）のアドレスを、留めて使う形に整える。
+    /// 自分の PC か LAN の中の番地だけ通す。
     /// 名前解決はしないので、自分の PC では解けない名前は「使えない」に倒す。</summary>
     public static string NormalizeLocalUrl(string raw)
     {
@@ -488,7 +488,7 @@ public static class HubCommands
                || b[0] == 169 && b[1] == 254; // 169.254.0.0/16
     }
 
-    /// <summary>設定の変更を適用する（仕様書 4.4.2）。形がおかしければ断る。</summary>
+    /// <summary>設定の変更を適用する。形がおかしければ断る。</summary>
     private static HubSettings ApplyPatch(HubSettings s, JsonElement patch)
     {
         // A missing field keeps its current value; a present field must be a JSON true or false,
@@ -529,7 +529,7 @@ public static class HubCommands
             }
             // Blur must be 0 to 48 and dim 0 to 70; missing fields keep their values, and dim 75
             // is refused.
-            wallpaper = wallpaper with { Blur = Range(wp, "blur", wallpaper.Blur, 48), Dim = Range(wp, "dim", wallpaper.Dim, 70) };
+            wallpaper = wallpaper with { Blur = Range(wp, "blur", wallpaper.Blur, Wallpapers.MaxBlur), Dim = Range(wp, "dim", wallpaper.Dim, Wallpapers.MaxDim) };
         }
 
         // Field names the patch does not mention are ignored, and any bad flag here throws before
@@ -548,9 +548,9 @@ public static class HubCommands
         };
     }
 
-    private static int Range(JsonElement obj, string name, int current, int max)
+    private static int Range(JsonElement patch, string name, int current, int max)
     {
-        if (!obj.TryGetProperty(name, out var v)) return current;
+        if (!patch.TryGetProperty(name, out var v)) return current;
         // TryGetInt32 refuses fractions and numbers outside int, so 1.5 or 1e12 is rejected like a
         // value out of range.
         if (v.ValueKind != JsonValueKind.Number || !v.TryGetInt32(out var n) || n < 0 || n > max)
@@ -561,7 +561,7 @@ public static class HubCommands
     private static string CheckWallpaperId(HubSettings s, string id)
     {
         // Built-in ids always pass; "custom" passes only when a custom file name is stored.
-        if (Wallpapers.IsBuiltIn(id) || (id == "custom" && s.Wallpaper.CustomFile != null))
+        if (Wallpapers.IsBuiltIn(id) || (id == Wallpapers.CustomId && s.Wallpaper.CustomFile != null))
             return id;
         throw BadArgs("その背景はありません。");
     }
@@ -588,7 +588,7 @@ public static class HubCommands
             Providers = new Dictionary<string, ProviderSettings>(x.Providers) { [id] = change(x.ForProvider(id)) },
         });
 
-    /// <summary>ツール統合が投げた誤りを通知の形に直して渡す（仕様書 4.3.5）。</summary>
+    /// <summary>ツール統合が投げた誤りを通知の形に直して渡す。</summary>
     private static async Task<T> Guard<T>(HubServices s, string providerId, Func<Task<T>> call)
     {
         // Only ProviderException is translated; other exceptions pass through unchanged.

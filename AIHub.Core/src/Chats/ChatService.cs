@@ -53,7 +53,7 @@ public sealed class ChatService
             throw new HubException("badArgs", "送り先がありません。");
         }
 
-        var resolved = new List<(SendTarget Send, IAiProvider P)>();
+        var resolved = new List<(SendTarget Target, IAiProvider Provider)>();
 
         // Only the first target for each ProviderId is kept, so a chat turn gets at most one reply
         // per provider.
@@ -69,21 +69,19 @@ public sealed class ChatService
         // A new chat has no running replies, so the busy check only applies to an existing chatId.
         if (chatId is not null)
         {
-            var busy = resolved.FirstOrDefault(r => this._inflight.ContainsKey((chatId, r.P.Id)));
-            if (busy.P is not null)
+            var busy = resolved.FirstOrDefault(r => this._inflight.ContainsKey((chatId, r.Provider.Id)));
+            if (busy.Provider is not null)
             {
-                throw new HubException("busy", $"{busy.P.Name} は返答中です。終わってから送ってください。");
+                throw new HubException("busy", $"{busy.Provider.Name} は返答中です。終わってから送ってください。");
             }
         }
 
         chatId ??= this._store.CreateChat(TitleOf(text));
-        var turnId = this._store.AddTurn(chatId, text, resolved.Select(r => r.P.Id).ToList());
+        var turnId = this._store.AddTurn(chatId, text, resolved.Select(r => r.Provider.Id).ToList());
         var map = new Dictionary<string, string>();
 
-        foreach (var item in resolved)
+        foreach (var (target, provider) in resolved)
         {
-            var target = item.Send;
-            var provider = item.P;
             var history = this._store.GetHistory(chatId, provider.Id);
             var state = this._store.GetProviderState(chatId, provider.Id);
             var replyId = this._store.AddReply(turnId, provider.Id, target.Model);
@@ -95,7 +93,7 @@ public sealed class ChatService
                 target.Model, target.WorkingDirectory, target.Permission,
                 ResumeSessionId: state?.SessionId));
 
-            this._events.Publish("reply.started", new ReplyStarted(chatId, turnId, replyId, provider.Id, target.Model));
+            this._events.Publish(HubEventNames.ReplyStarted, new ReplyStarted(chatId, turnId, replyId, provider.Id, target.Model));
 
             var cts = new CancellationTokenSource();
             var key = (chatId, provider.Id);
@@ -160,7 +158,7 @@ public sealed class ChatService
         var startedAt = this._time.GetTimestamp();
         var throttle = new DeltaThrottle(this._time, DeltaInterval);
         var text = "";
-        var steps = (IReadOnlyList<WorkStep>)Array.Empty<WorkStep>();
+        IReadOnlyList<WorkStep> steps = [];
         var publishedSteps = 0;
         UsageInfo? usage = null;
         string? sessionId = null;
@@ -178,7 +176,7 @@ public sealed class ChatService
                 sessionId = update.SessionId ?? sessionId;
                 while (publishedSteps < steps.Count)
                 {
-                    this._events.Publish("reply.step", new ReplyStep(replyId, steps[publishedSteps]));
+                    this._events.Publish(HubEventNames.ReplyStep, new ReplyStep(replyId, steps[publishedSteps]));
                     publishedSteps++;
                 }
 
@@ -193,7 +191,7 @@ public sealed class ChatService
                 // full text so far.
                 if (throttle.ShouldEmit())
                 {
-                    this._events.Publish("reply.delta", new ReplyDelta(replyId, text));
+                    this._events.Publish(HubEventNames.ReplyDelta, new ReplyDelta(replyId, text));
                 }
             }
 
@@ -205,14 +203,14 @@ public sealed class ChatService
             {
                 this._store.UpsertProviderState(new ChatProviderState(key.ChatId, provider.Id, target.Model, sessionId, target.WorkingDirectory, target.Permission));
             }
-            this._events.Publish("reply.done", new ReplyDone(replyId, text, usage, elapsed, "done"));
+            this._events.Publish(HubEventNames.ReplyDone, new ReplyDone(replyId, text, usage, elapsed, "done"));
         }
         catch (OperationCanceledException)
         {
             // A stopped reply keeps the partial text and steps received so far.
             var elapsed = this.Elapsed(startedAt);
             this._store.CompleteReply(replyId, text, steps, usage, ReplyStatus.Stopped, elapsed);
-            this._events.Publish("reply.done", new ReplyDone(replyId, text, usage, elapsed, "stopped"));
+            this._events.Publish(HubEventNames.ReplyDone, new ReplyDone(replyId, text, usage, elapsed, "stopped"));
         }
         catch (ProviderException ex)
         {
@@ -239,7 +237,7 @@ public sealed class ChatService
     {
         // A failed reply stores no usage.
         this._store.CompleteReply(replyId, text, steps, null, ReplyStatus.Failed, this.Elapsed(startedAt));
-        this._events.Publish("reply.error", new ReplyError(replyId, notice));
+        this._events.Publish(HubEventNames.ReplyError, new ReplyError(replyId, notice));
     }
 
     private void PublishChat(string chatId)
@@ -247,7 +245,7 @@ public sealed class ChatService
         // Publishes only when the store returns a summary for the chat.
         if (this._store.GetSummary(chatId) is { } summary)
         {
-            this._events.Publish("chat.updated", summary);
+            this._events.Publish(HubEventNames.ChatUpdated, summary);
         }
     }
 

@@ -7,8 +7,8 @@ using System.Collections.Generic;
 namespace AIHub.Core.Models;
 
 /// <summary>
-/// モデルは <b>チェットが必ず渡す</b>。何も入っていなければ送らない
-/// （05_主仕様 § モデルを選ぶ）。「とりあえず送って、エラーで知る」を作らないため。
+/// モデルは <b>チャットが必ず渡す</b>。何も入っていなければ送らない
+/// 「とりあえず送って、エラーで知る」を作らないため。
 /// </summary>
 public sealed record AskRequest(
     string ChatId,

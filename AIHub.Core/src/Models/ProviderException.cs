@@ -11,7 +11,7 @@ namespace AIHub.Core.Models;
 /// Provider の Ask が投げる型。<para/>
 /// Host の try/catch は <b>この型だけ</b>を見て、案内の分け方を決める。
 /// 画面に出す「やさしい文」をここに持たせると、コード（どの Provider でも同じ）が
-/// 画面に染み出して、境界線（02_端から端）を自分で壊すことになる。
+/// 画面に染み出して、境界線を自分で壊すことになる。
 /// </summary>
 public sealed class ProviderException(
     string providerId, ProviderErrorCode code, string detail = "", int? httpStatus = null)

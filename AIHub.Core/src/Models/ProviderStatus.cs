@@ -1,6 +1,6 @@
 namespace AIHub.Core.Models;
 
-/// <summary>04_API: Exe → 画面</summary>
+/// <summary>Exe → 画面</summary>
 public sealed record ProviderStatus(
     ProviderState State,
     string? Detail = null,

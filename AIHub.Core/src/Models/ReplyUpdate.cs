@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace AIHub.Core.Models;
 
-/// <summary>04_API: Provider → 返答</summary>
+/// <summary>Provider → 返答</summary>
 public sealed record ReplyUpdate(
     string? Text,
     bool Done,
@@ -18,6 +18,6 @@ public sealed record WorkStep(string Kind, string Summary);
 
 /// <summary>
 /// 使った分だけ。<b>料金そのものはここに入れない</b>
-/// （一覧はベンチ売りではない — 05_結果表）。
+/// （一覧はベンチ売りではない）。
 /// </summary>
 public sealed record UsageInfo(int InputTokens, int OutputTokens);

@@ -21,9 +21,9 @@ public sealed record HotkeySetting(bool Enabled, bool Ctrl, bool Alt, bool Shift
         if (string.IsNullOrWhiteSpace(text)) return true;
         var parts = text.Split('+', StringSplitOptions.TrimEntries);
         bool ctrl = false, alt = false, shift = false, win = false;
-        foreach (var m in parts[..^1])
+        foreach (var modifier in parts[..^1])
         {
-            switch (m.ToLowerInvariant())
+            switch (modifier.ToLowerInvariant())
             {
                 case "ctrl" or "control": ctrl = true; break;
                 case "alt": alt = true; break;

@@ -89,7 +89,7 @@ public static class WebCommands
             // The turn lists every target, whether navigated, opened externally or only copied.
             chats.AddTurn(chatId, text, targets.Select(v => v.Id).ToList());
             var summary = chats.GetSummary(chatId);
-            if (summary != null) d.Publish("chat.updated", summary);
+            if (summary != null) d.Publish(HubEventNames.ChatUpdated, summary);
             return Task.FromResult<object?>(new { ChatId = chatId, Opened = navigated, Copied = copied, External = external });
         });
         d.Register("web.home", a =>
@@ -112,7 +112,7 @@ public static class WebCommands
         });
         d.Register("web.set", a =>
         {
-            var id = WebPanels.ViewOf(settings.Load(), Args.Str(a, "id")).Id; // 目録の外を名指すのは埠頭の入口で止む
+            var id = WebPanels.ViewOf(settings.Load(), Args.Str(a, "id")).Id; // 目録の外を名指すのは ViewOf で止む
             var patch = Args.Obj(a, "patch");
             var template = Args.OptStr(patch, "urlTemplate");
             // The template is checked before Update, so an invalid one throws without touching
