@@ -171,7 +171,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
             }
 
             foreach (var view in Views())
-                _deps.Events.Publish("provider.status", view);
+                _deps.Events.Publish(HubEventNames.ProviderStatus, view);
         }
         finally
         {
@@ -266,7 +266,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
         // Installed is false only for the Missing error; unlike the plan, only Ready, not Busy,
         // counts as ready. ManagedInstall marks the two ids InstallAsync can install.
         // No setup block before the first check.
-        var working = instance == null ? null
+        var cliSetup = instance == null ? null
             : new SetupView(
                 Installed: status.Error != ProviderErrorCode.CliNotFound,
                 LoggedIn: status.Error == ProviderErrorCode.CliNotLoggedIn ? false
@@ -282,7 +282,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
             Key: null, Cli: install != null ? new CliView(install.Path, install.Version) : null,
             WorkingDir: stored.WorkingDirectory,
             Permission: Camel(stored.Permission.ToString()),
-            Setup: working, Note: def.Note);
+            Setup: cliSetup, Note: def.Note);
     }
 
     // ---------------------------------------------------------------- actions
@@ -551,7 +551,7 @@ public sealed class ProviderRegistry : IProviderRegistryAdmin, IDisposable
     {
         // ViewOf throws HubException for ids it cannot resolve; such events are dropped so a
         // provider's own event cannot fail.
-        try { _deps.Events.Publish("provider.status", ViewOf(id)); } catch (HubException) { }
+        try { _deps.Events.Publish(HubEventNames.ProviderStatus, ViewOf(id)); } catch (HubException) { }
     }
 
     private static string StateOf(ProviderStatus status) => Camel(status.State.ToString());

@@ -185,8 +185,8 @@ public sealed class AnthropicClient(HttpClient http, string baseUrl, string apiK
                             inputTokens = updatedInput;
                         }
                     }
-                    if (root.TryGetProperty("delta", out var d2)
-                        && d2.TryGetProperty("stop_reason", out var sr) && sr.ValueKind == JsonValueKind.String)
+                    if (root.TryGetProperty("delta", out var messageDelta)
+                        && messageDelta.TryGetProperty("stop_reason", out var sr) && sr.ValueKind == JsonValueKind.String)
                     {
                         // The last string stop reason seen wins, and it takes effect only when
                         // Tail runs.

@@ -79,15 +79,15 @@ public sealed class OpenAiCompatibleClient : IChatApiClient
                 // An error object inside a chunk becomes a ProviderException mapped as status 500,
                 // carrying the raw event data.
                 if (root.TryGetProperty("error", out _))
-                    throw new Core.Models.ProviderException(_providerId,
-                        Http.HttpErrorMapper.Map(500, evt.Data), "error in stream");
+                    throw new ProviderException(_providerId,
+                        HttpErrorMapper.Map(500, evt.Data), "error in stream");
 
                 if (root.TryGetProperty("choices", out var choices)
                     && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0)
                 {
                     // Only the first choice is read, and any others are ignored.
-                    var c0 = choices[0];
-                    if (c0.TryGetProperty("delta", out var dlt) && dlt.TryGetProperty("content", out var content)
+                    var choice = choices[0];
+                    if (choice.TryGetProperty("delta", out var delta) && delta.TryGetProperty("content", out var content)
                         && content.ValueKind == JsonValueKind.String)
                     {
                         var text = content.GetString();

@@ -91,7 +91,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
         var session = Load();
         // The same RedirectUri goes into the authorize URL and the code exchange; the listener is
         // disposed when the method ends, on success or failure.
-        using var loop = LoopbackListener.Start(1455);
+        using var listener = LoopbackListener.Start(LoopbackListener.PreferredPort);
         var verifier = Pkce.NewVerifier();
         // State ties the callback to this attempt, the nonce is checked inside the ID token, and
         // only the challenge derived from the verifier leaves the app before the exchange.
@@ -99,12 +99,12 @@ public sealed class ChatGptPlanProvider : IAiProvider
         var nonce = Pkce.RandomToken();
 
         _openBrowser(PlanAuth.AuthorizeUrl(_endpoints, new PlanAuthorizeRequest(
-            session.HostId, session.ClientId, session.IdToken, loop.RedirectUri, state, nonce, Pkce.Challenge(verifier))));
+            session.HostId, session.ClientId, session.IdToken, listener.RedirectUri, state, nonce, Pkce.Challenge(verifier))));
 
         string rawUrl;
         try
         {
-            rawUrl = await loop.WaitAsync(SignInTimeout, ct);
+            rawUrl = await listener.WaitAsync(SignInTimeout, ct);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -121,7 +121,7 @@ public sealed class ChatGptPlanProvider : IAiProvider
         Save(session);
 
         var tokens = await new PlanTokenClient(_http, _endpoints).ExchangeAsync(
-            callback.ClientId, callback.Code, verifier, loop.RedirectUri, ct);
+            callback.ClientId, callback.Code, verifier, listener.RedirectUri, ct);
 
         if (!tokens.AllowsPlanUsage)
             throw new PlanAuthException("このアカウントでは、ChatGPT のプランを他のアプリで使う許可が出ませんでした（Go・Plus・Pro が必要なことがあります）。", signInAgain: false);
@@ -171,25 +171,25 @@ public sealed class ChatGptPlanProvider : IAiProvider
         await _refresh.WaitAsync(ct);
         try
         {
-            var s = Load();
-            if (s.RefreshToken is null || s.ClientId is null)
+            var session = Load();
+            if (session.RefreshToken is null || session.ClientId is null)
                 throw new ProviderException(Id, ProviderErrorCode.CliNotLoggedIn);
 
             // With a two-minute margin, expiry at 10:05 checked at 10:02 leaves three minutes, so
             // the token is reused; checked at 10:03:30 it is refreshed. A missing access token
             // always forces a refresh.
-            if (s.AccessToken is not null && s.ExpiresAt - _time.GetUtcNow() > RefreshMargin)
-                return s.AccessToken;
+            if (session.AccessToken is not null && session.ExpiresAt - _time.GetUtcNow() > RefreshMargin)
+                return session.AccessToken;
 
             try
             {
-                var fresh = await new PlanTokenClient(_http, _endpoints).RefreshAsync(s.ClientId, s.RefreshToken, ct);
+                var fresh = await new PlanTokenClient(_http, _endpoints).RefreshAsync(session.ClientId, session.RefreshToken, ct);
                 // A refresh reply may omit a new refresh or ID token, so the old ones are kept.
-                Save(s with
+                Save(session with
                 {
                     AccessToken = fresh.AccessToken,
-                    RefreshToken = fresh.RefreshToken ?? s.RefreshToken,
-                    IdToken = fresh.IdToken ?? s.IdToken,
+                    RefreshToken = fresh.RefreshToken ?? session.RefreshToken,
+                    IdToken = fresh.IdToken ?? session.IdToken,
                     ExpiresAt = _time.GetUtcNow().AddSeconds(fresh.ExpiresIn),
                 });
                 return fresh.AccessToken;

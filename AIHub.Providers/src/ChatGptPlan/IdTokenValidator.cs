@@ -58,18 +58,18 @@ public sealed class IdTokenValidator(Func<CancellationToken, Task<string>> jwks)
         if (!verified) throw Invalid();
 
         using var payload = JsonDocument.Parse(Pkce.FromBase64Url(parts[1]));
-        var p = payload.RootElement;
+        var claims = payload.RootElement;
         // aud may be a single string or an array, and the client id must equal that string or one
         // of the array's entries.
-        var audOk = p.TryGetProperty("aud", out var aud)
+        var audOk = claims.TryGetProperty("aud", out var aud)
                     && (aud.ValueKind == JsonValueKind.Array
                         ? aud.EnumerateArray().Any(a => a.GetString() == clientId)
                         : aud.GetString() == clientId);
-        if (!audOk || Str(p, "iss") != Issuer || Str(p, "nonce") != nonce
-            || !p.TryGetProperty("exp", out var exp)
+        if (!audOk || Str(claims, "iss") != Issuer || Str(claims, "nonce") != nonce
+            || !claims.TryGetProperty("exp", out var exp)
             || DateTimeOffset.FromUnixTimeSeconds(exp.GetInt64()) <= now)
             throw Invalid();
-        return Str(p, "sub") ?? throw Invalid();
+        return Str(claims, "sub") ?? throw Invalid();
     }
 
     private static string? Str(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;

@@ -19,7 +19,7 @@ namespace AIHub.Providers.ChatGptPlan;
 public sealed class LoopbackListener : IDisposable
 {
     public const int PreferredPort = 1455;
-    private const string Path = "/auth/callback";
+    private const string CallbackPath = "/auth/callback";
     private readonly TcpListener _listener;
 
     private LoopbackListener(TcpListener listener)
@@ -27,7 +27,7 @@ public sealed class LoopbackListener : IDisposable
         _listener = listener;
         // The port is read back from the bound endpoint, not from the argument, so after a
         // fallback this address names the port the system assigned.
-        RedirectUri = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}{Path}";
+        RedirectUri = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}{CallbackPath}";
     }
 
     public string RedirectUri { get; }
@@ -98,7 +98,7 @@ public sealed class LoopbackListener : IDisposable
             // target "/auth/callback?code=abc&state=xyz". Any other path a browser asks for gets a
             // 404 and leaves the wait running.
             var target = parts.Length >= 2 ? parts[1] : "";
-            var ok = target.StartsWith(Path, StringComparison.Ordinal);
+            var ok = target.StartsWith(CallbackPath, StringComparison.Ordinal);
             var body = ok
                 ? "<!doctype html><meta charset=utf-8><title>AIHub</title><body style=\"font-family:sans-serif\"><p>サインインが終わりました。AIHub に戻ってください。</p>"
                 : "<!doctype html><meta charset=utf-8><title>AIHub</title><p>Not found</p>";
@@ -118,8 +118,8 @@ public sealed class LoopbackListener : IDisposable
             // "?code=abc&state=xyz", leading question mark included.
             if (ok)
             {
-                var q = target.IndexOf('?');
-                done.TrySetResult(q < 0 ? "" : target[q..]);
+                var queryStart = target.IndexOf('?');
+                done.TrySetResult(queryStart < 0 ? "" : target[queryStart..]);
             }
         }
         catch (Exception e) when (e is IOException or OperationCanceledException or SocketException or ObjectDisposedException)

@@ -141,7 +141,7 @@ public sealed class ClaudeCodeProvider : IAiProvider, IDisposable
         try
         {
             // Cancellation kills the process tree, which ends the stdout read and the exit wait.
-            using var _reg = ct.Register(process.KillTree);
+            using var registration = ct.Register(process.KillTree);
             var builder = new StringBuilder();
             var steps = new List<WorkStep>();
             // Starts as the resume id, so updates before any session-start event still carry it.

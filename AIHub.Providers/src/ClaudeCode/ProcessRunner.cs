@@ -23,13 +23,13 @@ public sealed class ProcessRunner : IProcessRunner
     /// </summary>
     private static readonly UTF8Encoding Utf8 = new(false);
 
-    private readonly IReadOnlyCollection<string> _remove;
+    private readonly IReadOnlyCollection<string> _removeEnvironment;
 
     public ProcessRunner(IReadOnlyCollection<string>? removeEnvironment = null)
     {
         // A null argument falls back to the single default name, while an empty collection removes
         // nothing.
-        _remove = removeEnvironment ?? ["CLAUDECODE"];
+        _removeEnvironment = removeEnvironment ?? ["CLAUDECODE"];
     }
 
     public IRunningProcess Start(
@@ -50,7 +50,7 @@ public sealed class ProcessRunner : IProcessRunner
         // ArgumentList passes each element as its own argument, so spaces and quotes need no
         // manual escaping.
         foreach (var arg in args) info.ArgumentList.Add(arg);
-        foreach (var key in _remove) info.Environment.Remove(key);
+        foreach (var key in _removeEnvironment) info.Environment.Remove(key);
 
         var process = Process.Start(info) ?? throw new InvalidOperationException(file + " を起動できませんでした。");
         return new RunningProcess(process, stdin);

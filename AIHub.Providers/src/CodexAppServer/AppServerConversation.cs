@@ -55,8 +55,8 @@ public sealed record AppServerRunMode(AppServerSandbox Sandbox, string ApprovalP
 /// 会話(スレッド)とターン(推論 1 回分)の開始・中断。
 /// <para>
 /// このクラスが通知を扱わないことについて: 呼び出した後でサーバーから飛んでくる
-/// 通知は <see cref="AppServerMessages"/> で
-/// <see cref="ChatEvent"/> に直し、承認要求は <see cref="AppServerApprovals"/> に渡す。
+/// 通知は <see cref="AppServerNotificationMapper"/> で
+/// <see cref="AppServerEvent"/> に直し、承認要求は <see cref="AppServerApprovals"/> に渡す。
 /// ここは「リクエストを投げて返事を返す」ことだけを受け持つ。
 /// </para>
 /// </summary>

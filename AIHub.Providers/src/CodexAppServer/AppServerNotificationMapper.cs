@@ -27,8 +27,8 @@ public static class AppServerNotificationMapper
         {
             case "item/agentMessage/delta":
                 // A delta that is empty or has no itemId is dropped.
-                if (Str(p, "itemId") is { } did && Str(p, "delta") is { Length: > 0 } delta)
-                    return [new AgentTextDelta(did, delta)];
+                if (Str(p, "itemId") is { } itemId && Str(p, "delta") is { Length: > 0 } delta)
+                    return [new AgentTextDelta(itemId, delta)];
                 break;
 
             case "item/completed":
@@ -54,8 +54,8 @@ public static class AppServerNotificationMapper
                 {
                     var status = Str(turn, "status") ?? "completed";
                     // Error details are attached only when the error is an object.
-                    if (turn.TryGetProperty("error", out var te) && te.ValueKind == JsonValueKind.Object)
-                        return [new TurnEnded(status, Str(te, "message"), ErrorKind(te))];
+                    if (turn.TryGetProperty("error", out var turnError) && turnError.ValueKind == JsonValueKind.Object)
+                        return [new TurnEnded(status, Str(turnError, "message"), ErrorKind(turnError))];
                     return [new TurnEnded(status, null, null)];
                 }
                 break;
@@ -68,8 +68,8 @@ public static class AppServerNotificationMapper
         switch (Str(item, "type"))
         {
             case "agentMessage":
-                if (Str(item, "id") is { } mid && Str(item, "text") is { } text)
-                    return [new AgentTextFinal(mid, text)];
+                if (Str(item, "id") is { } itemId && Str(item, "text") is { } text)
+                    return [new AgentTextFinal(itemId, text)];
                 break;
             case "commandExecution":
             {
@@ -90,18 +90,18 @@ public static class AppServerNotificationMapper
                     // kind.
                     var failed = Str(item, "status") is "failed" or "declined";
                     var list = new List<AppServerEvent>();
-                    foreach (var ch in changes.EnumerateArray())
+                    foreach (var change in changes.EnumerateArray())
                     {
-                        var rel = Relative(Str(ch, "path") ?? "?", workingDirectory);
+                        var path = Relative(Str(change, "path") ?? "?", workingDirectory);
                         // Kind add gives a write step and delete an other step; any other kind,
                         // including a missing one, gives an edit step.
                         list.Add(new StepEvent(failed
-                            ? new WorkStep("other", "変更できなかった: " + rel)
-                            : ChangeKind(ch) switch
+                            ? new WorkStep("other", "変更できなかった: " + path)
+                            : ChangeKind(change) switch
                             {
-                                "add" => new WorkStep("write", "作った: " + rel),
-                                "delete" => new WorkStep("other", "削除した: " + rel),
-                                _ => new WorkStep("edit", "編集した: " + rel),
+                                "add" => new WorkStep("write", "作った: " + path),
+                                "delete" => new WorkStep("other", "削除した: " + path),
+                                _ => new WorkStep("edit", "編集した: " + path),
                             }));
                     }
                     return list;

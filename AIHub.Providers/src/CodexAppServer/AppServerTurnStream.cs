@@ -55,7 +55,7 @@ public sealed class AppServerTurnStream : IDisposable
     /// <summary>ターンが失敗等で終わったとき、ユーザーにそのまま見せる文言。</summary>
     public string? LastError { get; private set; }
 
-    /// <summary>失敗の種類（<see cref="AppServerErrorKind"/>）。</summary>
+    /// <summary>失敗の種類（<see cref="AppServerErrorMapper"/> が見る kind）。</summary>
     public string? LastErrorKind { get; private set; }
 
     public UsageInfo? Usage { get; private set; }

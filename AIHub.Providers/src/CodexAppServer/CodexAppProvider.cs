@@ -24,7 +24,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
 
     private readonly CliLocator _locator;
     private readonly IAppServerLauncher _launcher;
-    private readonly System.Action<string>? _openUrl;
+    private readonly Action<string>? _openUrl;
     private readonly ApprovalCallback? _approvalCallback;
     private readonly string _clientVersion;
     /// <summary>
@@ -44,7 +44,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
 
     /// <param name="launcher">App Server プロセスの起動方法（テストでは差し替え可能）。</param>
     public CodexAppProvider(CliLocator locator, IAppServerLauncher launcher,
-                            System.Action<string>? openUrl = null,
+                            Action<string>? openUrl = null,
                             ApprovalCallback? approvalCallback = null,
                             string? askFolderRoot = null,
                             string clientVersion = "0.1.0")
@@ -170,13 +170,11 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
             mode = AppServerRunMode.ForWork(options.Permission);
         }
 
-        AppServerSession session;
-        Turn turn;
         // If the start fails, the exception leaves before Busy is set, so status is unchanged.
-        session = await GetSessionAsync(ct);
+        var session = await GetSessionAsync(ct);
         SetStatus(new ProviderStatus(ProviderState.Busy));
         // This call sits outside the try below, so BeginAsync restores status itself on failure.
-        turn = await BeginAsync(session, request, dir, mode, questionMode, ct);
+        var turn = await BeginAsync(session, request, dir, mode, questionMode, ct);
         // Set only once the server has reported the end of the turn. It stays false when the
         // consumer stops early, the token is cancelled or the stream throws, and the finally uses
         // it to decide whether to interrupt.
@@ -185,8 +183,7 @@ public sealed class CodexAppProvider : IAiProvider, IDisposable
         {
             await foreach (var payload in turn.Stream.UpdatesAsync(turn.ThreadId, ct))
             {
-                var update = payload;
-                yield return update;
+                yield return payload;
             }
 
             // The updates can finish without any end notice when the server exits mid-turn. The

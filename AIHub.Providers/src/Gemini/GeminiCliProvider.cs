@@ -120,12 +120,9 @@ public sealed class GeminiCliProvider(
             var output = new StringBuilder();
             // Every stdout line is collected before parsing, so nothing reaches the caller until
             // the process ends.
-            await using (var enumerator = run.StdoutLines(ct).GetAsyncEnumerator())
+            await foreach (var line in run.StdoutLines(ct))
             {
-                while (await enumerator.MoveNextAsync())
-                {
-                    output.AppendLine(enumerator.Current);
-                }
+                output.AppendLine(line);
             }
 
             var exitCode = await run.WaitForExitAsync(ct);

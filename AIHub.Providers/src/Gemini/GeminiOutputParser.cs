@@ -28,8 +28,7 @@ public static class GeminiOutputParser {
             if (root.TryGetProperty("error", out var err)
                 && err.ValueKind == JsonValueKind.Object
                 && err.TryGetProperty("message", out var msg)) error = msg.GetString();
-            string answer;
-            answer = root.TryGetProperty("response", out var response)
+            var answer = root.TryGetProperty("response", out var response)
                 && response.ValueKind == JsonValueKind.String
                 ? response.GetString() ?? ""
                 : "";
