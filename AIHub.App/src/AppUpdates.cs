@@ -153,6 +153,6 @@ internal sealed class AppUpdates : IUpdatesFacade
     {
         // The record copy replaces only AppUpdate and keeps the version and other fields.
         Current = Current with { AppUpdate = update };
-        _events.Publish("updates.status", Current);
+        _events.Publish(HubEventNames.UpdatesStatus, Current);
     }
 }

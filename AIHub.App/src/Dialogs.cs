@@ -23,7 +23,7 @@ internal sealed class Dialogs : IDialogs
 
     public Task<string?> PickFolderAsync() => _dispatcher.InvokeAsync(() =>
     {
-        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "作業フォルダを選ぶ" };
+        var dialog = new OpenFolderDialog { Title = "作業フォルダを選ぶ" };
         // ShowDialog returns a nullable bool, so cancel and close both give null.
         return dialog.ShowDialog(_owner()) == true ? dialog.FolderName : null;
     }).Task;

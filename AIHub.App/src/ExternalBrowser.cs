@@ -3,7 +3,7 @@
  * the hub. It reads the https handler from the registry, snapshots that browser's top-level
  * windows, launches it with a new-window argument, then polls until exactly one new window
  * appears. That handle joins _ours, and Arrange splits a strip beside the hub evenly among them.
- * _one lets only one opening run at a time, so two launches cannot blur the before-and-after
+ * _openGate lets only one opening run at a time, so two launches cannot blur the before-and-after
  * comparison.
  */
 using System.Diagnostics;
@@ -23,7 +23,7 @@ internal sealed class ExternalBrowser
     private const int MinWidthDip = 480;
 
     private readonly Func<nint> _hubWindow;
-    private readonly SemaphoreSlim _one = new(1, 1);
+    private readonly SemaphoreSlim _openGate = new(1, 1);
     /// <summary>
     /// Closed windows are removed only when a new one is added, under a lock on the list itself.
     /// </summary>
@@ -42,7 +42,7 @@ internal sealed class ExternalBrowser
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
             return false;
         }
-        await _one.WaitAsync();
+        await _openGate.WaitAsync();
         try
         {
             // The snapshot must be taken before the launch so the new window can be told apart.
@@ -71,7 +71,7 @@ internal sealed class ExternalBrowser
             }
             return false;
         }
-        finally { _one.Release(); }
+        finally { _openGate.Release(); }
     }
 
     /// <summary>開いた窓をハブの横に等分して並べる。</summary>
@@ -83,7 +83,7 @@ internal sealed class ExternalBrowser
         var info = new NativeMethods.MonitorInfo { Size = Marshal.SizeOf<NativeMethods.MonitorInfo>() };
         if (!NativeMethods.GetMonitorInfo(NativeMethods.MonitorFromWindow(hub, NativeMethods.MonitorDefaultToNearest), ref info)) return false;
         // Scale factor against 96 DPI, e.g. 144 DPI gives 1.5.
-        var dpi = NativeMethods.GetDpiForWindow(hub) / 96.0;
+        var scale = NativeMethods.GetDpiForWindow(hub) / 96.0;
         var window = new PixelRect(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top);
         var work = new PixelRect(info.Work.Left, info.Work.Top,
             info.Work.Right - info.Work.Left, info.Work.Bottom - info.Work.Top);
@@ -91,7 +91,7 @@ internal sealed class ExternalBrowser
         lock (_ours) mine = [.. _ours];
         // Requested width is 480 DIP times the scale times the window count, e.g. two windows at
         // 1.5 ask for 1440 px; a null group means nothing is moved.
-        var group = PanelGeometry.PlaceBeside(window, work, (int)Math.Round(MinWidthDip * dpi * mine.Count));
+        var group = PanelGeometry.PlaceBeside(window, work, (int)Math.Round(MinWidthDip * scale * mine.Count));
         if (group is not { } g) return false;
         // Integer division leaves the remainder unused, e.g. 1441 px over two windows gives 720
         // each.
@@ -139,16 +139,16 @@ internal sealed class ExternalBrowser
     {
         try
         {
-            using var progId = Registry.CurrentUser.OpenSubKey(
+            using var userChoice = Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\https\UserChoice");
-            if (progId?.GetValue("ProgId") is not string id) return null;
-            using var command = Registry.ClassesRoot.OpenSubKey(id + @"\shell\open\command");
-            if (command?.GetValue(null) is not string exe) return null;
+            if (userChoice?.GetValue("ProgId") is not string progId) return null;
+            using var command = Registry.ClassesRoot.OpenSubKey(progId + @"\shell\open\command");
+            if (command?.GetValue(null) is not string commandLine) return null;
             // A quoted command takes the text between the first pair of quotes; otherwise it takes
             // everything up to the first space.
-            var path = exe.StartsWith('"') ? exe[1..exe.IndexOf('"', 1)] : exe.Split(' ')[0];
+            var path = commandLine.StartsWith('"') ? commandLine[1..commandLine.IndexOf('"', 1)] : commandLine.Split(' ')[0];
             if (!File.Exists(path)) return null;
-            var name = System.IO.Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
+            var name = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
             // Matching is on the lowercased file name, so any other browser returns null and falls
             // back to the shell.
             return name switch

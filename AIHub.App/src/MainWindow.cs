@@ -173,8 +173,7 @@ internal sealed class MainWindow : Window
             File.Exists,
             path =>
             {
-                var info = new ProcessStartInfo(path) { UseShellExecute = true };
-                Process.Start(info)?.Dispose();
+                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
             },
             null,
             null));
@@ -246,7 +245,7 @@ internal sealed class MainWindow : Window
         await core.CallDevToolsProtocolMethodAsync("Runtime.enable", "{}");
         core.GetDevToolsProtocolEventReceiver("Runtime.exceptionThrown").DevToolsProtocolEventReceived += (_, e) =>
         {
-            LogText("ui.exception " + Trim(e.ParameterObjectAsJson));
+            LogText("ui.exception " + Truncate(e.ParameterObjectAsJson));
         };
         core.GetDevToolsProtocolEventReceiver("Runtime.consoleAPICalled").DevToolsProtocolEventReceived += (_, e) =>
         {
@@ -254,19 +253,19 @@ internal sealed class MainWindow : Window
             // text match.
             if (e.ParameterObjectAsJson.Contains("\"type\":\"error\"", StringComparison.Ordinal))
             {
-                LogText("ui.console " + Trim(e.ParameterObjectAsJson));
+                LogText("ui.console " + Truncate(e.ParameterObjectAsJson));
             }
         };
         // Makes WebResourceRequested fire for this origin, so every request to it is answered by
         // Serve.
-        core.AddWebResourceRequestedFilter("https://app.aihub/*", CoreWebView2WebResourceContext.All);
+        core.AddWebResourceRequestedFilter(UiAssetResolver.Origin + "*", CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += (_, e) =>
         {
             e.Response = Serve(env, new Uri(e.Request.Uri));
         };
         core.NavigationStarting += (_, e) =>
         {
-            if (!e.Uri.StartsWith("https://app.aihub/", StringComparison.Ordinal))
+            if (!e.Uri.StartsWith(UiAssetResolver.Origin, StringComparison.Ordinal))
             {
                 e.Cancel = true;
                 dialogs.OpenUrl(e.Uri);
@@ -278,7 +277,7 @@ internal sealed class MainWindow : Window
             e.Handled = true;
             dialogs.OpenUrl(e.Uri);
         };
-        core.Navigate("https://app.aihub/");
+        core.Navigate(UiAssetResolver.Origin);
 
         // The provider refresh runs in the background after navigation. Its exceptions are logged
         // because nothing awaits this task.
@@ -345,10 +344,10 @@ internal sealed class MainWindow : Window
         if (!_hotkey.TryRegister(this, settings.Hotkey, () =>
             {
                 BringToFront();
-                events.Publish("hotkey.pressed", new { });
+                events.Publish(HubEventNames.HotkeyPressed, new { });
             }))
         {
-            events.Publish("notice", new Notice(
+            events.Publish(HubEventNames.Notice, new Notice(
                 "hotkeyInUse",
                 $"呼び出しキー {settings.Hotkey} は、ほかのアプリが使っているため登録できませんでした。設定で変えられます。",
                 [new NoticeAction("openSettings", "設定を開く")],
@@ -433,7 +432,7 @@ internal sealed class MainWindow : Window
         LogText($"{command} {ex.GetType().FullName}: {ex.Message}");
     }
 
-    private static string Trim(string text)
+    private static string Truncate(string text)
     {
         // Caps log payloads at 600 characters. For example, a 1000-character JSON string keeps its
         // first 600.
